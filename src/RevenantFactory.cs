@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.AI;
 namespace MonsterLure;
 static class RevenantFactory

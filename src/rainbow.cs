@@ -15,7 +15,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using MonoMod.RuntimeDetour;
 using Object = UnityEngine.Object;
 using Photon.Pun;
 using Photon.Realtime;

@@ -13,7 +13,6 @@ using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using MonoMod.RuntimeDetour;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
