@@ -154,6 +154,6 @@ internal static class AuraArt
     {
         if (_reportedFailure) return;
         _reportedFailure = true;
-        Logger.LogWarning("Aura art fallback: " + ex.Message);
+        MonsterLure.Logger.LogWarning("Aura art fallback: " + ex.Message);
     }
 }

@@ -206,7 +206,7 @@ internal sealed class AuraCinematic : MonoBehaviour
         }
         // Sculpted auras draw no ribbons; Minimal quality keeps at most two.
         int strands = _identity ? 0 : _profile.Strands;
-        if (AuraVisualSettings.Quality == CinematicAuraQuality.Minimal)
+        if (AuraVisualSettings.Quality == AuraQuality.Basse)
         {
             strands = Mathf.Min(2, strands);
         }

@@ -61,7 +61,7 @@ internal sealed class AuraEnergy : MonoBehaviour
             2 or 15 => 5, _ => 0
         };
         var count = baseCount;
-        if (AuraVisualSettings.Quality == AuraVisualQuality.Low) count = Mathf.Min(count, 2);
+        if (AuraVisualSettings.Quality == AuraQuality.Basse) count = Mathf.Min(count, 2);
         for (var index = 0; index < count; index++)
         {
             var strand = new GameObject("Aura energy strand");

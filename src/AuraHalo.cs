@@ -123,7 +123,7 @@ internal sealed class AuraHalo : MonoBehaviour
             _texture.SetPixel(xx, yy, new Color(1f, 1f, 1f, alpha));
         }
         // Frees the CPU-side copy, so the pixels cannot be read back or edited afterwards.
-        _texture.Apply(mipChain: false, makeNoLongerReadable: true);
+        _texture.Apply(updateMipmaps: false, makeNoLongerReadable: true);
         _material = new Material(shader)
                     {
                         mainTexture = _texture,

@@ -65,7 +65,7 @@ internal sealed class AuraRoulette : IDisposable
             if (settled && reveal < 1) { var extent = 70 + reveal * 160; GUI.color = new Color(current.r, current.g, current.b, alpha * (1 - reveal) * .6f); GUI.DrawTexture(new Rect(-extent / 2, 78 - extent / 2, extent, extent), _ring); }
             // These bars frame the centre slot, which spans x -51 to 51.
             Fill(new Rect(-52, 42, 2, 104), settled ? current : Color.white, alpha * .8f); Fill(new Rect(50, 42, 2, 104), settled ? current : Color.white, alpha * .8f); Fill(new Rect(-52, 145, 104, 3), settled ? current : Color.white, alpha);
-            Label(new Rect(-280, 157, 560, 23), settled ? AuraRules.Describe(selected) : "Attribution en cours…", _detail, Color.white, alpha);
+            Label(new Rect(-280, 157, 560, 23), settled ? AuraRules.Describe(selected, false) : "Attribution en cours…", _detail, Color.white, alpha);
             if (settled) Label(new Rect(-280, 181, 560, 16), "EFFET PARTAGÉ AVEC L'ÉQUIPE", _title, new Color(.65f, .72f, .83f), alpha);
         } finally { GUI.matrix = old; GUI.color = oldColor; }
     }
@@ -104,7 +104,7 @@ internal sealed class AuraRoulette : IDisposable
             var panelPaint = panelStyle == "Sans fond" ? 0f : (panelStyle == "Discret" ? .22f : .90f); var strokePaint = panelStyle == "Sans fond" ? 0f : (panelStyle == "Discret" ? .30f : 1f);
             Fill(new Rect(0, 0, 320, height), new Color(.025f, .035f, .065f, panelPaint), 1f); Fill(new Rect(0, 0, 3, height), local, strokePaint);
             Label(new Rect(16, 10, 288, 26), TeamAuras.Names[aura] + " · " + AuraRules.Powers[aura], _statusTitle, local, 1f);
-            Label(new Rect(16, 40, 288, 36), AuraRules.Describe(aura), _statusText, Color.white, 1f);
+            Label(new Rect(16, 40, 288, 36), AuraRules.Describe(aura, links[aura]), _statusText, Color.white, 1f);
             // links is indexed with the same aura indices as active, so it needs at least as many
             // entries.
             var linkText = links[aura] ? "LIEN ACTIF" : "LIEN AVEC UNE AUTRE COULEUR"; Label(new Rect(16, 79, 288, 36), linkText + " · " + AuraRules.Describe(aura, true), _statusSmall, links[aura] ? new Color(.45f, 1, .75f) : new Color(.72f, .78f, .87f), 1f);

@@ -122,7 +122,14 @@ internal enum RainbowChestState
     Waiting,
     Lost,
     Pending,
-    Created
+    Created,
+    Absent
+}
+
+/// <summary>Aura indices named in code, matching TeamAuras.Names.</summary>
+internal enum AuraKind
+{
+    Arcenciel = 15
 }
 
 [HarmonyPatch(typeof(PlayerTumble), "BreakFree")]

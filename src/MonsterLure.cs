@@ -305,7 +305,7 @@ namespace MonsterLure
 
         internal void Unpatch()
         {
-            Harmony?.UnpatchSelf();
+            Harmony?.UnpatchAll(Harmony.Id);
         }
 
         private bool ActivationPressed()

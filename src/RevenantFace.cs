@@ -163,7 +163,7 @@ sealed class RevenantFace
         // Offsets are built in pixels, so multiplying by MetersPerPixel turns them back into
         // metres, weighted by the depth gate.
         float scale = depthLimit * MetersPerPixel;
-        return new(new(0f, blink.y, blink.z) * scale,
+        return new(new Vector3(0f, blink.y, blink.z) * scale,
                    snarl * scale,
                    jaw * scale);
     }

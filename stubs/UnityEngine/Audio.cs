@@ -36,6 +36,8 @@ namespace UnityEngine
         /// <summary>The last clip started and its volume, so a run can show what would be heard.</summary>
         public string LastPlayed { get; private set; }
         public void Play() { isPlaying = clip != null; LastPlayed = clip?.name; }
+        public float time { get; set; }
+        public void PlayDelayed(float delay) => Play();
         public void Stop() => isPlaying = false;
         public void Pause() => isPlaying = false;
         public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);

@@ -38,6 +38,7 @@ namespace UnityEngine
             if (original is Component c) { GameObject copy = GameObject.Clone(c.gameObject, parent); return (T)(Object)copy.GetComponents<Component>()[Array.IndexOf(c.gameObject.GetComponents<Component>(), c)]; }
             var clone = (T)original.MemberwiseClone(); clone.name = original.name + "(Clone)"; return clone;
         }
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => Instantiate(original, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = Instantiate(original, null);
@@ -179,6 +180,8 @@ namespace UnityEngine
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -420,5 +423,21 @@ namespace UnityEngine
         F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4
+    }
+}
+
+namespace UnityEngine
+{
+    public class Animator : Behaviour { }
+}
+
+namespace UnityEngine.Events
+{
+    public class UnityEvent
+    {
+        readonly System.Collections.Generic.List<System.Action> _listeners = new();
+        public void AddListener(System.Action a) => _listeners.Add(a);
+        public void RemoveListener(System.Action a) => _listeners.Remove(a);
+        public void Invoke() { foreach (System.Action a in _listeners.ToArray()) a(); }
     }
 }

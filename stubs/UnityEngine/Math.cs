@@ -179,12 +179,39 @@ namespace UnityEngine
 
     public struct Matrix4x4
     {
-        public Vector3 position; public Quaternion rotation; public Vector3 scale;
-        public static Matrix4x4 identity => TRS(Vector3.zero, Quaternion.identity, Vector3.one);
-        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => new() { position = pos, rotation = q, scale = s };
-        public Vector3 MultiplyPoint3x4(Vector3 p) => position + rotation * Vector3.Scale(scale, p);
+        readonly float[] _m; // row-major 4x4
+        Matrix4x4(float[] m) => _m = m;
+        float M(int r, int c) => _m == null ? (r == c ? 1f : 0f) : _m[r * 4 + c];
+        public static Matrix4x4 identity => new(new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            Vector3 x = q * new Vector3(s.x, 0f, 0f), y = q * new Vector3(0f, s.y, 0f), z = q * new Vector3(0f, 0f, s.z);
+            return new(new[] { x.x, y.x, z.x, pos.x, x.y, y.y, z.y, pos.y, x.z, y.z, z.z, pos.z, 0f, 0f, 0f, 1f });
+        }
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var m = new float[16];
+            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) for (int k = 0; k < 4; k++) m[r * 4 + c] += a.M(r, k) * b.M(k, c);
+            return new(m);
+        }
+        /// <summary>Inverse of an affine matrix (rotation, scale and translation).</summary>
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                float a = M(0, 0), b = M(0, 1), c = M(0, 2), d = M(1, 0), e = M(1, 1), f = M(1, 2), g = M(2, 0), h = M(2, 1), i = M(2, 2);
+                float det = a * (e * i - f * h) - b * (d * i - f * g) + c * (d * h - e * g);
+                if (MathF.Abs(det) < 1e-12f) return identity;
+                float[] n = { (e * i - f * h) / det, (c * h - b * i) / det, (b * f - c * e) / det, 0, (f * g - d * i) / det, (a * i - c * g) / det, (c * d - a * f) / det, 0, (d * h - e * g) / det, (b * g - a * h) / det, (a * e - b * d) / det, 0, 0, 0, 0, 1 };
+                var inv = new Matrix4x4(n);
+                Vector3 t = inv.MultiplyVector(new Vector3(M(0, 3), M(1, 3), M(2, 3)));
+                n[3] = -t.x; n[7] = -t.y; n[11] = -t.z;
+                return inv;
+            }
+        }
+        public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyVector(p) + new Vector3(M(0, 3), M(1, 3), M(2, 3));
         public Vector3 MultiplyPoint(Vector3 p) => MultiplyPoint3x4(p);
-        public Vector3 MultiplyVector(Vector3 v) => rotation * Vector3.Scale(scale, v);
+        public Vector3 MultiplyVector(Vector3 v) => new(M(0, 0) * v.x + M(0, 1) * v.y + M(0, 2) * v.z, M(1, 0) * v.x + M(1, 1) * v.y + M(1, 2) * v.z, M(2, 0) * v.x + M(2, 1) * v.y + M(2, 2) * v.z);
     }
 
     public struct Color
@@ -243,6 +270,7 @@ namespace UnityEngine
         public Vector3 max => center + extents;
         public void Encapsulate(Vector3 p) { Vector3 lo = Vector3.Min(min, p), hi = Vector3.Max(max, p); center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f; }
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+        public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
     }
 

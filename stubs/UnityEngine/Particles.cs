@@ -44,6 +44,7 @@ namespace UnityEngine
             public float rotation, startSize, remainingLifetime, startLifetime;
             public Vector3 rotation3D;
             public Color32 startColor;
+            public Vector3 GetCurrentSize3D(ParticleSystem system) => Vector3.one * startSize;
         }
         public sealed class MainModule
         {
@@ -55,7 +56,7 @@ namespace UnityEngine
             public ParticleSystemSimulationSpace simulationSpace;
             public ParticleSystemCullingMode cullingMode;
         }
-        public sealed class EmissionModule { public bool enabled = true; public MinMaxCurve rateOverTime = 10f, rateOverDistance = 0f; }
+        public sealed class EmissionModule { public bool enabled = true; public MinMaxCurve rateOverTime = 10f, rateOverDistance = 0f; public float rateOverTimeMultiplier { get => rateOverTime.constantMax; set { rateOverTime.constantMin *= rateOverTime.constantMax == 0f ? 0f : value / rateOverTime.constantMax; rateOverTime.constantMax = value; } } }
         public sealed class ShapeModule
         {
             public bool enabled = true; public ParticleSystemShapeType shapeType; public float radius = 1f, radiusThickness = 1f, angle = 25f, arc = 360f, normalOffset;
@@ -63,7 +64,7 @@ namespace UnityEngine
         }
         public sealed class NoiseModule
         {
-            public bool enabled, separateAxes; public MinMaxCurve strength = 1f, scrollSpeed = 0f; public float frequency = 0.5f, damping; public int octaveCount = 1; public ParticleSystemNoiseQuality quality;
+            public bool enabled, separateAxes; public MinMaxCurve strength = 1f, scrollSpeed = 0f; public float frequency = 0.5f; public bool damping; public int octaveCount = 1; public ParticleSystemNoiseQuality quality;
         }
         public sealed class ColorOverLifetimeModule { public bool enabled; public MinMaxGradient color = Color.white; }
         public sealed class SizeOverLifetimeModule { public bool enabled; public MinMaxCurve size = 1f; }

@@ -151,6 +151,7 @@ namespace UnityEngine
         static bool Overlaps(Bounds a, Bounds b) => a.min.x <= b.max.x && a.max.x >= b.min.x && a.min.y <= b.max.y && a.max.y >= b.min.y && a.min.z <= b.max.z && a.max.z >= b.min.z;
         static IEnumerable<Collider> Overlap(Bounds box, int mask, QueryTriggerInteraction q) => Colliders(mask, q).Where(c => Overlaps(c.bounds, box));
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Overlap(new Bounds(center, halfExtents * 2f), mask, q).Any();
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Overlap(new Bounds(center, halfExtents * 2f), mask, q).ToArray();
         public static bool CheckSphere(Vector3 center, float radius, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Colliders(mask, q).Any(c => (c.ClosestPoint(center) - center).sqrMagnitude <= radius * radius);
         public static int OverlapCapsuleNonAlloc(Vector3 p1, Vector3 p2, float radius, Collider[] results, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {

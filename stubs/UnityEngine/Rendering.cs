@@ -17,6 +17,7 @@ namespace UnityEngine
     public enum LightShadows { None, Hard, Soft }
     public enum LineAlignment { View, TransformZ }
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
     public enum MeshTopology { Triangles = 0, Lines = 3, Points = 5 }
 
     public class Shader : Object
@@ -24,6 +25,7 @@ namespace UnityEngine
         Shader(string n) => name = n;
         public static Shader Find(string n) => new(n);
         public static int PropertyToID(string n) => n.GetHashCode();
+        public bool isSupported => true;
     }
 
     public class Material : Object
@@ -36,6 +38,7 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Vector2 mainTextureOffset { get; set; }
         public bool HasProperty(string n) => shader != null;
         public void SetColor(string n, Color c) => _props[n] = c;
         public Color GetColor(string n) => _props.TryGetValue(n, out object v) && v is Color c ? c : Color.white;
@@ -77,10 +80,22 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public int subMeshCount { get; set; } = 1;
         public int vertexCount => vertices.Length;
+        public bool isReadable { get; private set; } = true;
         public IndexFormat indexFormat { get; set; }
         public void MarkDynamic() { }
         public void Clear() { vertices = Array.Empty<Vector3>(); normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); colors = Array.Empty<Color>(); _triangles = Array.Empty<int>(); }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
+        public void SetVertices(List<Vector3> v, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) => vertices = v.Skip(start).Take(length).ToArray();
+        public void SetColors(List<Color> c, int start, int length) => colors = c.Skip(start).Take(length).ToArray();
+        public void SetColors(List<Color32> c) => colors = c.Select(x => (Color)x).ToArray();
+        public void SetVertices(Vector3[] v, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) => vertices = v.Skip(start).Take(length).ToArray();
+        public void SetNormals(Vector3[] n, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) => normals = n.Skip(start).Take(length).ToArray();
+        public void SetColors(Color32[] c, int start, int length) => colors = c.Skip(start).Take(length).Select(x => (Color)x).ToArray();
+        public void SetUVs(int channel, Vector2[] u, int start, int length) { if (channel == 0) uv = u.Skip(start).Take(length).ToArray(); }
+        public void SetUVs(int channel, List<Vector2> u, int start, int length) { if (channel == 0) uv = u.Skip(start).Take(length).ToArray(); }
+        public void SetTriangles(List<int> t, int sub, bool calculateBounds) => SetTriangles(t, sub);
+        public void SetTriangles(int[] t, int sub, bool calculateBounds) => SetTriangles(t, sub);
+        public void SetIndices(int[] idx, MeshTopology topology, int sub, bool calculateBounds) => SetIndices(idx, topology, sub);
         public void SetVertices(Vector3[] v) => vertices = (Vector3[])v.Clone();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetNormals(Vector3[] n) => normals = (Vector3[])n.Clone();
@@ -109,7 +124,7 @@ namespace UnityEngine
             normals = n.Select(v => v.normalized).ToArray();
         }
         public void RecalculateTangents() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
+        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
     }
 
     public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get => sharedMesh; set => sharedMesh = value; } }
@@ -126,6 +141,8 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public int sortingOrder { get; set; }
+        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public virtual Bounds bounds => new(transform.position, Vector3.Scale(transform.lossyScale, LocalSize()));
         public Bounds localBounds { get; set; } = new(Vector3.zero, Vector3.one);
         protected virtual Vector3 LocalSize() { Mesh m = GetComponent<MeshFilter>()?.sharedMesh; return m != null && m.vertexCount > 0 ? m.bounds.size : Vector3.one; }
@@ -139,6 +156,7 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = Array.Empty<Transform>();
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
+        public SkinQuality quality { get; set; }
         protected override Vector3 LocalSize() => sharedMesh != null && sharedMesh.vertexCount > 0 ? sharedMesh.bounds.size : Vector3.one;
     }
     public class SpriteRenderer : Renderer
@@ -176,6 +194,8 @@ namespace UnityEngine
         public virtual int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
+        public TextureWrapMode wrapModeU { get; set; }
+        public TextureWrapMode wrapModeV { get; set; }
         public int anisoLevel { get; set; }
     }
 
@@ -194,14 +214,13 @@ namespace UnityEngine
         public void SetPixels(Color[] c) => Array.Copy(c, _pixels, Math.Min(c.Length, _pixels.Length));
         public void SetPixels32(Color32[] c) { for (int i = 0; i < Math.Min(c.Length, _pixels.Length); i++) _pixels[i] = c[i]; }
         public Color[] GetPixels() => (Color[])_pixels.Clone();
-        public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
     }
 
     public static class ImageConversion
     {
         /// <summary>Reads the PNG header for the size; the pixels are left blank (no decoder here).</summary>
-        public static bool LoadImage(this Texture2D tex, byte[] data)
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false)
         {
             if (data == null || data.Length < 24 || data[0] != 0x89 || data[1] != (byte)'P' || data[2] != (byte)'N' || data[3] != (byte)'G') return false;
             int w = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
@@ -247,6 +266,7 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public RenderTexture targetTexture { get; set; }
+        public Rect rect { get; set; } = new(0f, 0f, 1f, 1f);
         public Ray ViewportPointToRay(Vector3 p)
         {
             float t = MathF.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
@@ -269,8 +289,8 @@ namespace UnityEngine
     public struct GradientAlphaKey { public float alpha, time; public GradientAlphaKey(float a, float t) { alpha = a; time = t; } }
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; private set; } = { new(Color.white, 0f), new(Color.white, 1f) };
-        public GradientAlphaKey[] alphaKeys { get; private set; } = { new(1f, 0f), new(1f, 1f) };
+        public GradientColorKey[] colorKeys { get; set; } = { new(Color.white, 0f), new(Color.white, 1f) };
+        public GradientAlphaKey[] alphaKeys { get; set; } = { new(1f, 0f), new(1f, 1f) };
         public void SetKeys(GradientColorKey[] c, GradientAlphaKey[] a) { colorKeys = c; alphaKeys = a; }
         public Color Evaluate(float t)
         {
@@ -313,4 +333,10 @@ namespace UnityEngine.Rendering
     public enum CullMode { Off, Front, Back }
     public enum RenderQueue { Geometry = 2000, AlphaTest = 2450, Transparent = 3000, Overlay = 4000 }
     public enum IndexFormat { UInt16, UInt32 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 4 }
+    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    [Flags] public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
+    public class RenderPipelineAsset : Object { }
+    /// <summary>No scriptable render pipeline is set here: the built-in path is used.</summary>
+    public static class GraphicsSettings { public static RenderPipelineAsset currentRenderPipeline { get; set; } }
 }
