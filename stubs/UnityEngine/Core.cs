@@ -19,7 +19,7 @@ namespace UnityEngine
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
-        public override string ToString() => name;
+        public override string ToString() => (this is Component c ? c.name : name) + " (" + GetType().FullName + ")";
         public static implicit operator bool(Object o) => !IsNull(o);
         static bool IsNull(Object o) => o is null || o.destroyed || (o is Component c && (c.gameObject is null || c.gameObject.destroyed));
         public static bool operator ==(Object a, Object b) => IsNull(a) ? IsNull(b) : !IsNull(b) && ReferenceEquals(a, b);
