@@ -9,6 +9,7 @@ using System.IO;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
+using Object = UnityEngine.Object;
 
 namespace Example;
 
@@ -47,11 +48,97 @@ public static class HostLevel
         camera.transform.position = new Vector3(0f, 1.6f, 0f);
         for (int i = 0; i < players; i++) Player("Player " + (i + 1), new Vector3(i * 2f, 0f, 0f), i + 1);
         PlayerAvatar.instance = Players[0];
+        RegisterPrefabs();
+        var director = ValuableDirector.instance;
+        director.valuablePrefabs.Clear();
+        director.valuablePrefabs.Add((GameObject)Resources.Registered["Valuables/Valuable Vase"]);
+        director.valuablePrefabs.Add((GameObject)Resources.Registered["Valuables/Valuable Clock"]);
+        for (int i = 0; i < 3; i++)
+        {
+            var volume = new GameObject("Valuable Volume " + (i + 1));
+            volume.transform.position = new Vector3(4f + i * 2f, 0.3f, 3f);
+            volume.AddComponent<ValuableVolume>();
+        }
+        for (int i = 0; i < 4; i++)
+        {
+            var point = new GameObject("Level Point " + (i + 1));
+            point.transform.position = new Vector3(i * 6f - 9f, 0f, 8f);
+            LevelGenerator.Instance.LevelPathPoints.Add(point.AddComponent<LevelPoint>());
+        }
+    }
+
+    /// <summary>The host game's prefabs, as Resources and the Photon pool find them.</summary>
+    static void RegisterPrefabs()
+    {
+        if (Resources.Registered.ContainsKey(EnemyPrefab)) return;
+        foreach (string name in new[] { "Valuables/Valuable Vase", "Valuables/Valuable Clock" })
+        {
+            var valuable = new GameObject(name.Substring(name.IndexOf('/') + 1));
+            valuable.SetActive(false);
+            valuable.AddComponent<PhotonView>();
+            valuable.AddComponent<Rigidbody>();
+            valuable.AddComponent<BoxCollider>().size = Vector3.one * 0.4f;
+            valuable.AddComponent<PhysGrabObject>();
+            valuable.AddComponent<PhysGrabObjectImpactDetector>();
+            valuable.AddComponent<ValuableObject>();
+            Object.DontDestroyOnLoad(valuable);
+            Resources.Registered[name] = valuable;
+            Resources.Registered[valuable.name] = valuable;
+        }
+        var parent = new GameObject("Enemy - Slow Walker");
+        parent.SetActive(false);
+        parent.AddComponent<EnemyParent>().enemyName = "Slow Walker";
+        var body = new GameObject("Enable");
+        body.transform.SetParent(parent.transform, false);
+        parent.GetComponent<EnemyParent>().EnableObject = body;
+        var enemy = new GameObject("Enemy");
+        enemy.transform.SetParent(body.transform, false);
+        enemy.AddComponent<PhotonView>();
+        enemy.AddComponent<NavMeshAgent>().speed = 2f;
+        enemy.AddComponent<EnemyNavMeshAgent>();
+        enemy.AddComponent<EnemyHealth>();
+        enemy.AddComponent<EnemyStateStunned>();
+        enemy.AddComponent<EnemyStateInvestigate>();
+        enemy.AddComponent<EnemyStateDespawn>();
+        enemy.AddComponent<EnemyVision>();
+        enemy.AddComponent<Enemy>();
+        var rigidbody = new GameObject("Enemy Rigidbody");
+        rigidbody.transform.SetParent(enemy.transform, false);
+        rigidbody.AddComponent<Rigidbody>();
+        rigidbody.AddComponent<PhysGrabObject>();
+        rigidbody.AddComponent<EnemyRigidbody>();
+        Object.DontDestroyOnLoad(parent);
+        Resources.Registered[EnemyPrefab] = parent;
+    }
+
+    public const string EnemyPrefab = "enemies/Enemy - Slow Walker";
+
+    /// <summary>The enemy director's spawn: the prefab through the Photon pool, as the host game does.</summary>
+    public static Enemy SpawnEnemy(Vector3 position)
+    {
+        GameObject go = PhotonNetwork.InRoom
+            ? PhotonNetwork.InstantiateRoomObject(EnemyPrefab, position, Quaternion.identity)
+            : PhotonNetwork.PrefabPool.Instantiate(EnemyPrefab, position, Quaternion.identity);
+        if (go == null) return null;
+        go.SetActive(true);
+        var parent = go.GetComponent<EnemyParent>();
+        EnemyDirector.instance.FirstSpawnPointAdd(parent);
+        return go.GetComponentInChildren<Enemy>(true);
+    }
+
+    /// <summary>The level generator's end: the host fills the valuable volumes, then the level is ready.</summary>
+    public static void Generate()
+    {
+        ValuableDirector.instance.StartCoroutine(ValuableDirector.instance.SetupHost());
+        Step(10);
+        LevelGenerator.Instance.Generated = true;
+        GameDirector.instance.currentState = GameDirector.gameState.Main;
     }
 
     public static PlayerAvatar Player(string name, Vector3 position, int actor)
     {
         var go = new GameObject(name);
+        go.SetActive(false); // as a prefab: every component is on before Awake runs
         go.transform.position = position;
         go.AddComponent<PhotonView>().OwnerActorNr = actor;
         go.AddComponent<Rigidbody>();
@@ -61,6 +148,7 @@ public static class HostLevel
         go.AddComponent<PhysGrabber>();
         var avatar = go.AddComponent<PlayerAvatar>();
         if (actor == 1) go.AddComponent<PlayerController>();
+        go.SetActive(true);
         Players.Add(avatar);
         return avatar;
     }
