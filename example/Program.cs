@@ -1,5 +1,6 @@
 /*
  * Runs one scenario of the example: `dotnet run --project example -- <scenario>`.
+ * Each scenario is a class named <Scenario>Scenario with a static Run method.
  */
 using System;
 using System.Linq;
@@ -7,32 +8,12 @@ using Example;
 using UnityEngine;
 
 string scenario = args.Length > 0 ? args[0] : "start";
-switch (scenario)
+var scenarios = typeof(HostLevel).Assembly.GetTypes().Where(t => t.Name.EndsWith("Scenario") && t.GetMethod("Run") != null).ToList();
+var chosen = scenarios.FirstOrDefault(t => t.Name.Equals(scenario + "Scenario", StringComparison.OrdinalIgnoreCase));
+if (chosen == null)
 {
-    case "start":
-        // A config from an older version: only the legacy General/ActivateKey is set.
-        HostLevel.LoadPlugin("[General]\nActivateKey = G\n");
-        Console.WriteLine("Config after Awake:");
-        Console.WriteLine(System.IO.File.ReadAllText(HostLevel.Plugin.Config.ConfigFilePath));
-        HostLevel.Build();
-        HostLevel.Generate();
-        var enemy = HostLevel.SpawnEnemy(new Vector3(6f, 0f, -4f));
-        Console.WriteLine($"Enemy spawned: {enemy?.GetComponentInParent<EnemyParent>()?.enemyName}");
-        HostLevel.Step(120);
-        var health = HostLevel.Players[0].playerHealth;
-        health.Hurt(10, false); health.Heal(5, false);
-        Console.WriteLine($"Player 1 health after Hurt(10) and Heal(5): {health.health}");
-        Console.WriteLine("Methods patched by the plug-in:");
-        foreach (var method in HarmonyLib.Harmony.GetAllPatchedMethods())
-        {
-            var info = HarmonyLib.Harmony.GetPatchInfo(method);
-            Console.WriteLine($"  {method.DeclaringType.Name}.{method.Name}: " + string.Join(", ",
-                info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Select(p => p.PatchMethod.DeclaringType.Name).Distinct()));
-        }
-        Console.WriteLine($"Frames ticked: {Time.frameCount}, exceptions: {Frame.Errors.Count}");
-        break;
-    default:
-        Console.WriteLine("Scenarios: start");
-        return 1;
+    Console.WriteLine("Scenarios: " + string.Join(", ", scenarios.Select(t => t.Name[..^8].ToLowerInvariant())));
+    return 1;
 }
+chosen.GetMethod("Run").Invoke(null, null);
 return Frame.Errors.Count == 0 ? 0 : 2;

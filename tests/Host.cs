@@ -15,6 +15,7 @@ internal static class Host
     internal static void NewLevel(int players = 2)
     {
         Plugin ??= HostLevel.LoadPlugin("[General]\nActivateKey = G\n");
+        Photon.Pun.PhotonNetwork.LeaveRoom();
         SceneManager.LoadScene("Level");
         HostLevel.Players.Clear();
         Frame.Errors.Clear();
