@@ -20,7 +20,13 @@ public class StartTests
         var patched = Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).ToList();
         Assert.Contains("PlayerController.Start", patched);
         Assert.Contains("PlayerHealth.Hurt", patched);
-        HostLevel.Step(60);
+        var log = new StringWriter();
+        var console = System.Console.Out;
+        System.Console.SetOut(log);
+        try { HostLevel.Step(60); }
+        finally { System.Console.SetOut(console); }
+        Assert.Contains("Player 1 (PlayerController) Start Prefix", log.ToString());
+        Assert.Contains("Player 1 (PlayerController) Start Postfix", log.ToString());
         Assert.Empty(Frame.Errors);
     }
 }
