@@ -24,7 +24,9 @@ public static class HostLevel
         BepInEx.Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "MonsterLure-example-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
         if (configText != null) File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "MonsterLure.MonsterLure.cfg"), configText);
-        Plugin = new GameObject("BepInEx_Manager").AddComponent<MonsterLure.MonsterLure>();
+        var manager = new GameObject("BepInEx_Manager");
+        Object.DontDestroyOnLoad(manager); // the loader's object outlives level changes
+        Plugin = manager.AddComponent<MonsterLure.MonsterLure>();
         return Plugin;
     }
 
