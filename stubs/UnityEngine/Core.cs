@@ -88,6 +88,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this); components.Add(c);
             if (c is MonoBehaviour mb && activeInHierarchy) mb.Activate();
+            if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent<ParticleSystemRenderer>(); // as the engine does
             return c;
         }
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault(c => (c as Object));

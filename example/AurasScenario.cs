@@ -1,0 +1,88 @@
+// Scenario `auras`: on a generated level the host gives each player an aura and publishes them,
+// a guest loads them, the roulette and status panel show the local aura, and damage and heal
+// change with the team's auras. Leaving the level clears them.
+using System;
+using System.Linq;
+using ExitGames.Client.Photon;
+using MonsterLure;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Example;
+
+public static class AurasScenario
+{
+    public const string RoomKey = "MonsterLure.Auras.v1";
+
+    public static void Run()
+    {
+        HostLevel.LoadPlugin();
+        var config = HostLevel.Plugin.Config;
+        HostLevel.Build(4);
+        PhotonNetwork.CreateRoom("Host", "Guest", "Third", "Fourth");
+        // Damage and heal on the host before any aura is given.
+        string before = HurtAndHeal(HostLevel.Players[0]);
+        UnityEngine.Random.InitState(9); // a floor with the Rouge, Blanche, Bleue and Rose auras
+        HostLevel.Generate();
+        HostLevel.Step(180); // the 2 s delay, then the roll
+        Console.WriteLine("Host's snapshot in the room: " + Snapshot());
+        foreach (var player in HostLevel.Players)
+            Console.WriteLine($"  {player.name} (view {player.photonView.ViewID}): halo " +
+                string.Join(", ", player.GetComponentsInChildren<AuraHalo>().Select(h => h.gameObject.name)));
+        HostLevel.Step(60);
+        Console.WriteLine("Roulette 1 s later: " + Drawn());
+        HostLevel.Step(240);
+        Console.WriteLine("Roulette settled: " + Drawn());
+        foreach (string style in new[] { "Complet", "Discret", "Sans fond", "Masque" })
+        {
+            config.Bind("Interface", "AuraPanelStyle", "Discret").Value = style;
+            HostLevel.Step(1);
+            Console.WriteLine($"Panel '{style}': " + Drawn());
+        }
+        Console.WriteLine($"Damage and heal without auras: {before}; with auras: {HurtAndHeal(HostLevel.Players[0])}");
+        var controller = HostLevel.Players[0].GetComponent<PlayerController>();
+        var grabber = HostLevel.Players[0].GetComponent<PhysGrabber>();
+        Console.WriteLine($"Stats read with auras: sprint drain {Adjusted(1, controller.EnergySprintDrain)}, sprint speed {Adjusted(2, controller.SprintSpeed)}, grab strength {Adjusted(0, grabber.grabStrength)}, grab range {Adjusted(5, grabber.grabRange)}");
+
+        // The guest's copy of the floor: same view ids, the guest's avatar is its own.
+        var ids = HostLevel.Players.Select(p => p.photonView.ViewID).ToArray();
+        PhotonNetwork.SwitchTo(2);
+        SceneManager.LoadScene("Level");
+        HostLevel.Players.Clear();
+        HostLevel.Build(4);
+        for (int i = 0; i < ids.Length; i++) HostLevel.Players[i].photonView.ViewID = ids[i];
+        PlayerAvatar.instance = HostLevel.Players[1];
+        HostLevel.Generate();
+        HostLevel.Step(420);
+        Console.WriteLine("Guest, after loading the snapshot: " + Drawn());
+
+        // Back on the host, leaving the level: auras clear and the snapshot is deleted.
+        PhotonNetwork.SwitchTo(1);
+        PlayerAvatar.instance = HostLevel.Players[0];
+        SceneManager.LoadScene("Lobby");
+        HostLevel.Step(30);
+        Console.WriteLine($"Outside a level: snapshot {Snapshot()}, aura 0 active: {TeamAuras.Current.Active(0)}");
+        PhotonNetwork.LeaveRoom();
+        Console.WriteLine($"Exceptions: {Frame.Errors.Count}");
+    }
+
+    static string Adjusted(int aura, float value) => $"{value} -> {value * (aura == 1 ? 1f - TeamAuras.Current.Amount(aura) : 1f + TeamAuras.Current.Amount(aura))}";
+
+    public static string HurtAndHeal(PlayerAvatar player)
+    {
+        var health = player.playerHealth;
+        health.health = 50;
+        health.Hurt(20, false);
+        int hurt = 50 - health.health;
+        int at = health.health;
+        health.Heal(10, false);
+        return $"Hurt(20) took {hurt}, Heal(10) gave {health.health - at}";
+    }
+
+    public static string Snapshot() => PhotonNetwork.CurrentRoom?.CustomProperties[RoomKey] is object[] s
+        ? $"[{s[0]}, ids {string.Join(" ", (int[])s[1])}, auras {string.Join(" ", ((int[])s[2]).Select(a => TeamAuras.Names[a]))}, chest {(RainbowChestState)(int)s[3]}]"
+        : "none";
+
+    public static string Drawn() => string.Join(" | ", GUI.Drawn.Where(d => !string.IsNullOrEmpty(d.Text) && d.Kind != "Texture").Select(d => d.Text));
+}
