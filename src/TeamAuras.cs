@@ -317,7 +317,7 @@ namespace MonsterLure
             {
                 object[] synced = PhotonNetwork.CurrentRoom.CustomProperties[RoomKey] as object[];
                 if (synced == null || synced.Length < 4 || !(synced[0] is string floor) || floor != _level ||
-                    !(synced[3] is int state) || state != (int)RainbowChestState.Created) return;
+                    !(synced[3] is int state) || state != (int)RainbowChestState.Pending) return;
             }
             // A bonus chest already present for this floor counts as created, which prevents a
             // second one after a master change.
