@@ -22,7 +22,7 @@ public static class AurasScenario
         HostLevel.Build(4);
         PhotonNetwork.CreateRoom("Host", "Guest", "Third", "Fourth");
         // Damage and heal on the host before any aura is given.
-        string before = HurtAndHeal(HostLevel.Players[0]);
+        string before = HurtAndHeal(HostLevel.Players[0]), statsBefore = Stats(HostLevel.Players[0]);
         UnityEngine.Random.InitState(9); // a floor with the Rouge, Blanche, Bleue and Rose auras
         HostLevel.Generate();
         HostLevel.Step(180); // the 2 s delay, then the roll
@@ -38,12 +38,11 @@ public static class AurasScenario
         {
             config.Bind("Interface", "AuraPanelStyle", "Discret").Value = style;
             HostLevel.Step(1);
-            Console.WriteLine($"Panel '{style}': " + Drawn());
+            var panel = GUI.Drawn.Where(d => d.Kind == "Texture" && d.Rect.width == 320).Select(d => d.Color.a).DefaultIfEmpty(-1f).First();
+            Console.WriteLine($"Panel '{style}' (background alpha {(panel < 0 ? "none" : panel.ToString("0.00"))}): " + Drawn());
         }
         Console.WriteLine($"Damage and heal without auras: {before}; with auras: {HurtAndHeal(HostLevel.Players[0])}");
-        var controller = HostLevel.Players[0].GetComponent<PlayerController>();
-        var grabber = HostLevel.Players[0].GetComponent<PhysGrabber>();
-        Console.WriteLine($"Stats read with auras: sprint drain {Adjusted(1, controller.EnergySprintDrain)}, sprint speed {Adjusted(2, controller.SprintSpeed)}, grab strength {Adjusted(0, grabber.grabStrength)}, grab range {Adjusted(5, grabber.grabRange)}");
+        Console.WriteLine($"Movement and grab without auras: {statsBefore}; with auras: {Stats(HostLevel.Players[0])}");
 
         // The guest's copy of the floor: same view ids, the guest's avatar is its own.
         var ids = HostLevel.Players.Select(p => p.photonView.ViewID).ToArray();
@@ -67,7 +66,18 @@ public static class AurasScenario
         Console.WriteLine($"Exceptions: {Frame.Errors.Count}");
     }
 
-    static string Adjusted(int aura, float value) => $"{value} -> {value * (aura == 1 ? 1f - TeamAuras.Current.Amount(aura) : 1f + TeamAuras.Current.Amount(aura))}";
+    /// <summary>One sprinting physics step and one grab turn, as the engine runs them.</summary>
+    public static string Stats(PlayerAvatar player)
+    {
+        var controller = player.GetComponent<PlayerController>();
+        var grabber = player.GetComponent<PhysGrabber>();
+        controller.sprinting = true;
+        controller.EnergyCurrent = 10f;
+        controller.FixedUpdate();
+        controller.sprinting = false;
+        grabber.ObjectTurning();
+        return $"sprint speed {controller.SpeedCurrent}, sprint energy used {10f - controller.EnergyCurrent}, grab turn speed {grabber.turnSpeed}";
+    }
 
     public static string HurtAndHeal(PlayerAvatar player)
     {

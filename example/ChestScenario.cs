@@ -6,7 +6,6 @@ using System.Linq;
 using MonsterLure;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
 namespace Example;
@@ -18,17 +17,6 @@ public static class ChestScenario
     public static void Run()
     {
         HostLevel.LoadPlugin("[Maskarn]\nEnabled = false\n");
-        if (Environment.GetEnvironmentVariable("SCAN") is string scan)
-        {
-            for (int seed = 1; seed <= int.Parse(scan); seed++)
-            {
-                if (seed > 1) { SceneManager.LoadScene("Level"); HostLevel.Players.Clear(); }
-                PhotonNetwork.LeaveRoom();
-                Floor(seed);
-                if (TeamAuras.Current.ChestState is RainbowChestState.Pending or RainbowChestState.Created) Console.WriteLine("SEED " + seed + " " + TeamAuras.Current.ChestState);
-            }
-            return;
-        }
         Floor(LuckySeed);
         Console.WriteLine("Snapshot: " + AurasScenario.Snapshot());
         Console.WriteLine("Chest state: " + TeamAuras.Current.ChestState);
@@ -71,7 +59,9 @@ public static class ChestScenario
     public static void Extract(CosmeticWorldObject[] chests)
     {
         var director = ValuableDirector.instance;
+        director.cosmeticWorldObjectsExtracted = director.CosmeticWorldObjectLevelLoopsClampedGet(); // the level's own chests are out
+        Console.WriteLine($"Native chests extracted {director.cosmeticWorldObjectsExtracted} of native limit {director.CosmeticWorldObjectLevelLoopsClampedGet()}");
         foreach (var chest in chests) { chest.ExtractRPC(); Console.WriteLine($"  extract {chest.name}: {chest.extracted}"); }
-        Console.WriteLine($"Extracted {director.cosmeticWorldObjectsExtracted} (native limit {director.CosmeticWorldObjectLevelLoopsClampedGet()})");
+        Console.WriteLine($"Extracted {director.cosmeticWorldObjectsExtracted}, one past the native limit");
     }
 }
