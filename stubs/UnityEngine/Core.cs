@@ -14,7 +14,7 @@ namespace UnityEngine
     public class Object
     {
         static int _nextId = 1;
-        readonly int _id = _nextId++;
+        int _id = _nextId++;
         internal bool destroyed;
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
@@ -36,7 +36,7 @@ namespace UnityEngine
         {
             if (original is GameObject go) return (T)(Object)GameObject.Clone(go, parent);
             if (original is Component c) { GameObject copy = GameObject.Clone(c.gameObject, parent); return (T)(Object)copy.GetComponents<Component>()[Array.IndexOf(c.gameObject.GetComponents<Component>(), c)]; }
-            var clone = (T)original.MemberwiseClone(); clone.name = original.name + "(Clone)"; return clone;
+            var clone = (T)original.CloneShallow(); clone.name = original.name + "(Clone)"; return clone;
         }
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => Instantiate(original, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -51,7 +51,7 @@ namespace UnityEngine
             Frame.Objects.ToArray().Where(g => !g.destroyed && (includeInactive || g.activeInHierarchy))
                 .SelectMany(g => g.components).OfType<T>().Where(c => c).ToArray();
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        internal object CloneShallow() => MemberwiseClone();
+        internal object CloneShallow() { var copy = (Object)MemberwiseClone(); copy._id = _nextId++; return copy; } // a copy is a new object with its own id
     }
 
     public class GameObject : Object
@@ -88,6 +88,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this); components.Add(c);
             if (c is MonoBehaviour mb && activeInHierarchy) mb.Activate();
+            if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) AddComponent<ParticleSystemRenderer>(); // as the engine does
             return c;
         }
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault(c => (c as Object));
@@ -347,6 +348,7 @@ namespace UnityEngine
             foreach (MonoBehaviour b in Live()) if (b.isActiveAndEnabled) b.Call("Update");
             foreach (AI.NavMeshAgent a in Object.FindObjectsOfType<AI.NavMeshAgent>()) a.Step(deltaTime);
             foreach (MonoBehaviour b in Live()) foreach (Coroutine c in b.coroutines.ToList()) if (b.isActiveAndEnabled) Advance(b, c);
+            foreach (MonoBehaviour b in Live()) if (!b.started && b.isActiveAndEnabled) { b.started = true; b.Call("Start"); } // added during Update: Start before its first LateUpdate
             foreach (MonoBehaviour b in Live()) if (b.isActiveAndEnabled) b.Call("LateUpdate");
             GUI.BeginFrame();
             foreach (MonoBehaviour b in Live()) if (b.isActiveAndEnabled) b.Call("OnGUI");
