@@ -17,7 +17,7 @@ public static class LureScenario
         var config = plugin.Config;
         config.Bind("Rare Orb", "ForceSpawnForTesting", false).Value = true;
         config.Bind("Gameplay", "AttractionRadius", 15f).Value = 10f;
-        config.Bind("Gameplay", "AttractionDuration", 2.5f).Value = 2.5f;
+        config.Bind("Gameplay", "AttractionDuration", 2.5f).Value = 4f;
         config.Bind("Gameplay", "StunDuration", 5f).Value = 3f;
         config.Bind("Gameplay", "Cooldown", 8f).Value = 6f;
         PhotonNetwork.CreateRoom("Host", "Guest");
@@ -48,9 +48,9 @@ public static class LureScenario
         Console.WriteLine("-- Press F");
         Press(KeyCode.F);
         var visual = GameObject.Find("MonsterLure_TargetEffect");
-        Console.WriteLine($"Lure visual at {visual?.transform.position}, spell effect {visual?.GetComponent<Component>() != null && Object.FindObjectsOfType<Transform>().Any(t => t.name == "SpellOrb")}, " +
-            $"cables {Object.FindObjectsOfType<Transform>().Count(t => t.name == "MonsterLure_AttractionBeam")}, sound {(visual?.GetComponentInChildren<AudioSource>()?.clip?.name ?? "none")}, " +
-            $"castFx queued for the guest {PhotonNetwork.Pending(2)}");
+        Console.WriteLine($"Lure visual at {visual?.transform.position}, spell effect {visual?.GetComponent<MonsterLure.OrbSpellEffect>() != null}, " +
+            $"spell cables {Object.FindObjectsOfType<MonsterLure.OrbSpellCable>().Length}, sounds: {string.Join(", ", visual.GetComponentsInChildren<AudioSource>().Select(a => a.clip?.name))}, " +
+            $"messages queued for the guest {PhotonNetwork.Pending(2)}");
         // The guest's machine receives the cast effect and the cables.
         OrbScenario.AsGuest();
         Console.WriteLine($"Guest: received {PhotonNetwork.Deliver()} message(s) (castFx, beams)");
