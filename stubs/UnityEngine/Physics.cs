@@ -123,6 +123,7 @@ namespace UnityEngine
             foreach (Collider c in Colliders(mask, q))
             {
                 Bounds b = c.bounds; b.extents += Vector3.one * radius;
+                if (b.Contains(origin)) continue; // a ray or sphere does not hit a collider it starts inside
                 if (RayBox(origin, dir, b, max, out float d, out Vector3 n))
                     hits.Add(new RaycastHit { collider = c, distance = d, normal = n, point = origin + dir * d - n * radius });
             }
