@@ -18,7 +18,6 @@ public static class WebScenario
         var config = HostLevel.Plugin.Config;
         config.Bind("Rare Orb", "ForceSpawnForTesting", false).Value = false;
         config.Bind("Cursed Web", "ForceSpawnForTesting", false).Value = true;
-        config.Bind("Aura Visuals", "Cinematic", true).Value = false;
         PhotonNetwork.CreateRoom("Host", "Guest");
         HostLevel.Build();
         // The level's vase is a sturdy valuable (fragility 30), which the web may take.
