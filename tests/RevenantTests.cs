@@ -55,6 +55,7 @@ public class RevenantTests
             Assert.NotNull(revenant);
             var root = revenant.GetComponentInParent<EnemyParent>();
             Assert.Equal(new object[] { RevenantNetwork.Marker, "0/Level - Manor" }, root.GetComponent<PhotonView>().InstantiationData);
+            Assert.True(root.SetupDone && !root.enabled); // its EnemyParent.Awake went through the patch
             Assert.True((bool)Field(revenant.GetComponentInChildren<RevenantModel>(), "_built"));
             var host = HostLevel.Players[0];
             host.transform.position = revenant.transform.position + revenant.transform.forward * 2f;
