@@ -169,9 +169,13 @@ public class RevenantTests
             var model = new GameObject("model " + why).AddComponent<RevenantModel>();
             Assert.Throws<InvalidDataException>(model.Build);
             Assert.False((bool)Field(model, "_built"));
-            var revenant = Spawn();
-            HostLevel.Step();
-            Assert.NotNull((object)revenant);
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(log);
+            RevenantController revenant;
+            try { revenant = Spawn(); HostLevel.Step(); }
+            finally { Console.SetOut(console); }
+            Assert.Contains("Revenant : modèle indisponible", log.ToString());
             Assert.True(!revenant, why); // the host removed it
         }
         finally { BadModel = null; harmony.UnpatchAll("MonsterLure.Tests.RevenantModel"); Leave(); }
