@@ -24,10 +24,27 @@ public static class HostLevel
         BepInEx.Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "MonsterLure-example-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
         if (configText != null) File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, "MonsterLure.MonsterLure.cfg"), configText);
+        RegisterBundleArt();
         var manager = new GameObject("BepInEx_Manager");
         Object.DontDestroyOnLoad(manager); // the loader's object outlives level changes
         Plugin = manager.AddComponent<MonsterLure.MonsterLure>();
         return Plugin;
+    }
+
+    /// <summary>What the placeholder bundles stand for: the Maskarn visual, an animated model with its clips.</summary>
+    static void RegisterBundleArt()
+    {
+        const string visual = "Assets/Maskarn/Maskarn_Visual.prefab";
+        if (AssetBundle.Registered.ContainsKey(visual)) return;
+        var prefab = new GameObject("Maskarn_Visual"); // active, as a bundle's prefab asset is; it holds no behaviours
+        var model = new GameObject("Maskarn_Rig");
+        model.transform.SetParent(prefab.transform, false);
+        model.AddComponent<SkinnedMeshRenderer>();
+        var animation = model.AddComponent<Animation>();
+        foreach (string clip in new[] { "Idle", "Walk", "Walk_SadisticLaugh", "Stop_WebCast_CeilingLaugh", "HitReaction" })
+            animation.AddClip(new AnimationClip { name = clip }, clip);
+        Object.DontDestroyOnLoad(prefab);
+        AssetBundle.Registered[visual] = prefab;
     }
 
     /// <summary>Ground, directors and the run's current level, then players at the given positions.</summary>
@@ -108,7 +125,7 @@ public static class HostLevel
         rigidbody.transform.SetParent(enemy.transform, false);
         rigidbody.AddComponent<Rigidbody>();
         rigidbody.AddComponent<PhysGrabObject>();
-        rigidbody.AddComponent<EnemyRigidbody>();
+        rigidbody.AddComponent<EnemyRigidbody>().followTarget = enemy.transform;
         Object.DontDestroyOnLoad(parent);
         Resources.Registered[EnemyPrefab] = parent;
     }

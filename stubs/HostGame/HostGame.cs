@@ -351,7 +351,7 @@ public class EnemyHealth : MonoBehaviour
     public bool dead, spawnValuable = true;
     public UnityEvent onHurt = new(), onDeathStart = new(), onDeath = new(), onObjectHurt = new();
     void Awake() => healthCurrent = health;
-    /// <summary>A hit from a player or a thrown object; at zero the enemy dies and its body hides.</summary>
+    /// <summary>A hit from a player or a thrown object; at zero the enemy dies and its body hides 2 s later.</summary>
     public void Hurt(int damage, Vector3 hurtDirection)
     {
         if (dead || damage <= 0) return;
@@ -359,8 +359,10 @@ public class EnemyHealth : MonoBehaviour
         onHurt?.Invoke();
         if (healthCurrent > 0) return;
         dead = true; onDeathStart?.Invoke(); onDeath?.Invoke();
-        gameObject.SetActive(false);
+        StartCoroutine(HideAfterDeath());
     }
+    /// <summary>The body falls, then hides.</summary>
+    IEnumerator HideAfterDeath() { yield return new WaitForSeconds(2f); gameObject.SetActive(false); }
 }
 
 /// <summary>Marks which players this enemy sees: near enough and not hidden behind the level.</summary>
@@ -376,7 +378,8 @@ public class EnemyVision : MonoBehaviour
             if (player.photonView == null) continue;
             Vector3 target = player.transform.position + Vector3.up;
             VisionTriggered[player.photonView.ViewID] = !player.isDisabled && Vector3.Distance(eye, target) <= VisionDistance &&
-                !Physics.Linecast(eye, target, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
+                !(Physics.Linecast(eye, target, out RaycastHit hit, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore) &&
+                  !hit.collider.transform.IsChildOf(player.transform)); // the player's own body does not hide them
         }
     }
 }
@@ -421,7 +424,7 @@ public class EnemyNavMeshAgent : MonoBehaviour
     {
         if (Agent == null) return;
         Agent.updateRotation = updateRotation;
-        if (StopTimer > 0f && (StopTimer -= Time.deltaTime) <= 0f) Agent.isStopped = false;
+        if (StopTimer <= 0f || (StopTimer -= Time.deltaTime) <= 0f) Agent.isStopped = false; // a stop lasts its time, then the agent goes on
     }
 }
 

@@ -107,6 +107,23 @@ namespace UnityEngine
             if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>(); else go.AddComponent<BoxCollider>();
             return go;
         }
+        /// <summary>As the engine does: a copy's fields that pointed inside the original now point to the matching parts of the copy.</summary>
+        static void RemapInto(GameObject src, GameObject go)
+        {
+            var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
+            void Pair(GameObject a, GameObject b)
+            {
+                map[a] = b;
+                for (int i = 0; i < a.components.Count; i++) map[a.components[i]] = b.components[i];
+                List<Transform> ac = a.transform.Children.ToList(), bc = b.transform.Children.ToList();
+                for (int i = 0; i < ac.Count; i++) Pair(ac[i].gameObject, bc[i].gameObject);
+            }
+            Pair(src, go);
+            foreach (Component c in go.transform.SelfAndDescendants().SelectMany(t => t.gameObject.components))
+                for (Type t = c.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
+                    foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                        if (typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is object v && map.TryGetValue(v, out object m)) f.SetValue(c, m);
+        }
         internal static GameObject Clone(GameObject src, Transform parent)
         {
             var go = new GameObject(src.name + "(Clone)") { layer = src.layer, tag = src.tag, _active = false };
@@ -122,6 +139,7 @@ namespace UnityEngine
             {
                 GameObject c = Clone(child.gameObject, go.transform); c.name = child.gameObject.name;
             }
+            RemapInto(src, go);
             go.SetActive(src._active);
             return go;
         }

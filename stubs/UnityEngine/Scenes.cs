@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's scenes, Resources and asset bundles: not the real engine. The host
 // program registers prefabs for Resources and raises activeSceneChanged when it changes level;
-// an asset bundle is any file on disk, and LoadAsset answers a blank object of the asked type.
+// an asset bundle is any file on disk, and LoadAsset answers what the host program registered
+// for the asset's name, else a blank object of the asked type.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,8 +50,11 @@ namespace UnityEngine
     {
         public static AssetBundle LoadFromFile(string path) => File.Exists(path) ? new AssetBundle { name = Path.GetFileName(path) } : null;
         public T LoadAsset<T>(string assetName) where T : Object => (T)LoadAsset(assetName, typeof(T));
+        /// <summary>Host side of the stand-in: what a bundle holds, by asset name (the placeholder files hold nothing).</summary>
+        public static readonly Dictionary<string, Object> Registered = new();
         public Object LoadAsset(string assetName, Type type)
         {
+            if (Registered.TryGetValue(assetName, out Object held) && type.IsInstanceOfType(held)) return held;
             Object o = type == typeof(GameObject) ? new GameObject(assetName) : (Object)Activator.CreateInstance(type, true);
             o.name = assetName;
             if (o is GameObject go) { go.SetActive(false); Object.DontDestroyOnLoad(go); }
