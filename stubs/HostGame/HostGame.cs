@@ -378,7 +378,8 @@ public class EnemyVision : MonoBehaviour
             if (player.photonView == null) continue;
             Vector3 target = player.transform.position + Vector3.up;
             VisionTriggered[player.photonView.ViewID] = !player.isDisabled && Vector3.Distance(eye, target) <= VisionDistance &&
-                !Physics.Linecast(eye, target, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
+                !(Physics.Linecast(eye, target, out RaycastHit hit, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore) &&
+                  !hit.collider.transform.IsChildOf(player.transform)); // the player's own body does not hide them
         }
     }
 }
