@@ -25,6 +25,9 @@ public class RevenantTests
     {
         Host.NewLevel();
         PhotonNetwork.CreateRoom("Host", "Guest");
+        // Both players hold Rouge (grab strength), so no aura changes the damage taken.
+        PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { "MonsterLure.Auras.v1",
+            new object[] { "0/Level - Manor", HostLevel.Players.Select(p => p.photonView.ViewID).ToArray(), new[] { 0, 0 }, 0 } } });
         foreach (var player in HostLevel.Players) player.gameObject.layer = LayerMask.NameToLayer("Player");
         HostLevel.Players[1].transform.position = new Vector3(30f, 0f, -30f);
         var config = Host.Plugin.Config;
