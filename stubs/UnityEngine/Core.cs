@@ -358,15 +358,20 @@ namespace UnityEngine
             Console.WriteLine($"[Exception] {b.GetType().Name}.{method}: {e}");
         }
 
+        static void StartPending()
+        {
+            foreach (MonoBehaviour b in Live()) if (!b.started && b.isActiveAndEnabled) { b.started = true; b.Call("Start"); }
+        }
+
         public static void Step(float deltaTime = 1f / 60f)
         {
             Time.deltaTime = deltaTime; Time.time += deltaTime; Time.unscaledTime += deltaTime; Time.frameCount++;
-            foreach (MonoBehaviour b in Live()) if (!b.started && b.isActiveAndEnabled) { b.started = true; b.Call("Start"); }
+            StartPending();
             foreach (MonoBehaviour b in Live()) if (b.isActiveAndEnabled) b.Call("FixedUpdate");
             foreach (MonoBehaviour b in Live()) if (b.isActiveAndEnabled) b.Call("Update");
             foreach (AI.NavMeshAgent a in Object.FindObjectsOfType<AI.NavMeshAgent>()) a.Step(deltaTime);
             foreach (MonoBehaviour b in Live()) foreach (Coroutine c in b.coroutines.ToList()) if (b.isActiveAndEnabled) Advance(b, c);
-            foreach (MonoBehaviour b in Live()) if (!b.started && b.isActiveAndEnabled) { b.started = true; b.Call("Start"); } // added during Update: Start before its first LateUpdate
+            StartPending(); // added during Update: Start before its first LateUpdate
             foreach (MonoBehaviour b in Live()) if (b.isActiveAndEnabled) b.Call("LateUpdate");
             GUI.BeginFrame();
             foreach (MonoBehaviour b in Live()) if (b.isActiveAndEnabled) b.Call("OnGUI");

@@ -112,7 +112,6 @@ namespace UnityEngine
                 tmax = MathF.Min(tmax, t2);
                 if (tmin > tmax) return false;
             }
-            if (normal == Vector3.zero) normal = -d; // started inside
             dist = tmin; return true;
         }
 
