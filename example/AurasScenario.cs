@@ -48,7 +48,6 @@ public static class AurasScenario
         var ids = HostLevel.Players.Select(p => p.photonView.ViewID).ToArray();
         PhotonNetwork.SwitchTo(2);
         SceneManager.LoadScene("Level");
-        HostLevel.Players.Clear();
         HostLevel.Build(4);
         for (int i = 0; i < ids.Length; i++) HostLevel.Players[i].photonView.ViewID = ids[i];
         PlayerAvatar.instance = HostLevel.Players[1];

@@ -47,9 +47,10 @@ public static class HostLevel
         AssetBundle.Registered[visual] = prefab;
     }
 
-    /// <summary>Ground, directors and the run's current level, then players at the given positions.</summary>
+    /// <summary>Ground, directors and the run's current level, then a fresh list of players at the given positions.</summary>
     public static void Build(int players = 2)
     {
+        Players.Clear();
         var ground = new GameObject("Ground");
         ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
         ground.transform.position = new Vector3(0f, -0.5f, 0f);
@@ -92,16 +93,7 @@ public static class HostLevel
         if (Resources.Registered.ContainsKey(EnemyPrefab)) return;
         foreach (string name in new[] { "Valuables/Valuable Vase", "Valuables/Valuable Clock" })
         {
-            var valuable = new GameObject(name.Substring(name.IndexOf('/') + 1));
-            valuable.SetActive(false);
-            valuable.AddComponent<PhotonView>();
-            valuable.AddComponent<Rigidbody>();
-            valuable.AddComponent<BoxCollider>().size = Vector3.one * 0.4f;
-            valuable.AddComponent<PhysGrabObject>();
-            valuable.AddComponent<PhysGrabObjectImpactDetector>();
-            valuable.AddComponent<ValuableObject>();
-            Object.DontDestroyOnLoad(valuable);
-            Resources.Registered[name] = valuable;
+            var valuable = RegisterValuable(name, 0.4f);
             Resources.Registered[valuable.name] = valuable;
         }
         var parent = new GameObject("Enemy - Slow Walker");
@@ -128,6 +120,22 @@ public static class HostLevel
         rigidbody.AddComponent<EnemyRigidbody>().followTarget = enemy.transform;
         Object.DontDestroyOnLoad(parent);
         Resources.Registered[EnemyPrefab] = parent;
+    }
+
+    /// <summary>A valuable's prefab (inactive, grabbable, of the given size), registered for Resources under its path.</summary>
+    public static GameObject RegisterValuable(string path, float size)
+    {
+        var valuable = new GameObject(path.Substring(path.LastIndexOf('/') + 1));
+        valuable.SetActive(false);
+        valuable.AddComponent<PhotonView>();
+        valuable.AddComponent<Rigidbody>();
+        valuable.AddComponent<BoxCollider>().size = Vector3.one * size;
+        valuable.AddComponent<PhysGrabObject>();
+        valuable.AddComponent<PhysGrabObjectImpactDetector>();
+        valuable.AddComponent<ValuableObject>();
+        Object.DontDestroyOnLoad(valuable);
+        Resources.Registered[path] = valuable;
+        return valuable;
     }
 
     public const string EnemyPrefab = "enemies/Enemy - Slow Walker";

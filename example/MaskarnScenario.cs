@@ -70,7 +70,6 @@ public static class MaskarnScenario
         config.Bind("Maskarn", "Enabled", true).Value = false;
         PhotonNetwork.LeaveRoom();
         SceneManager.LoadScene("Level");
-        HostLevel.Players.Clear();
         HostLevel.Build();
         HostLevel.Generate();
         HostLevel.Step(300);

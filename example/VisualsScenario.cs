@@ -41,7 +41,6 @@ public static class VisualsScenario
     {
         PhotonNetwork.LeaveRoom();
         SceneManager.LoadScene("Level");
-        HostLevel.Players.Clear();
         HostLevel.Build(2);
         PhotonNetwork.CreateRoom("Host", "Guest");
         UnityEngine.Random.InitState(9);

@@ -106,7 +106,6 @@ public static class WebScenario
     static void NextLevel()
     {
         SceneManager.LoadScene("Level");
-        HostLevel.Players.Clear();
         HostLevel.Build();
         HostLevel.Generate();
     }
@@ -118,17 +117,7 @@ public static class WebScenario
     public static void RegisterKeycard()
     {
         const string path = "Valuables/01 tiny/Valuable Arctic Keycard";
-        if (Resources.Registered.ContainsKey(path)) return;
-        var keycard = new GameObject("Valuable Arctic Keycard");
-        keycard.SetActive(false);
-        keycard.AddComponent<PhotonView>();
-        keycard.AddComponent<Rigidbody>();
-        keycard.AddComponent<BoxCollider>().size = Vector3.one * 0.2f;
-        keycard.AddComponent<PhysGrabObject>();
-        keycard.AddComponent<PhysGrabObjectImpactDetector>();
-        keycard.AddComponent<ValuableObject>();
-        UnityEngine.Object.DontDestroyOnLoad(keycard);
-        Resources.Registered[path] = keycard;
+        if (!Resources.Registered.ContainsKey(path)) HostLevel.RegisterValuable(path, 0.2f);
     }
 
     public static void VasePreset(float fragility) =>
