@@ -10,14 +10,15 @@ namespace MonsterLure.Tests;
 
 internal static class Host
 {
-    internal static MonsterLure Plugin { get; private set; }
+    static MonsterLure _plugin;
+    /// <summary>Loaded on first use, whichever test comes first.</summary>
+    internal static MonsterLure Plugin => _plugin ??= HostLevel.LoadPlugin("[General]\nActivateKey = G\n");
 
     internal static void NewLevel(int players = 2)
     {
-        Plugin ??= HostLevel.LoadPlugin("[General]\nActivateKey = G\n");
+        _ = Plugin;
         Photon.Pun.PhotonNetwork.LeaveRoom();
         SceneManager.LoadScene("Level");
-        HostLevel.Players.Clear();
         Frame.Errors.Clear();
         HostLevel.Build(players);
     }
