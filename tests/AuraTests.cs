@@ -92,6 +92,20 @@ public class AuraTests : IDisposable
         controller.sprinting = true;
         controller.FixedUpdate();
         Assert.Equal(3f * 1.06f, controller.SpeedCurrent, 4);
+        // Grab reach (4 m): out of reach at 4.2 m with no grab-range aura; Violette (+15 %, linked) reaches 4.6 m.
+        var item = new GameObject("Grab target").AddComponent<PhysGrabObject>();
+        item.transform.position = player.transform.position + Vector3.back * 4.2f;
+        player.GetComponent<PhysGrabber>().RayCheck(true);
+        Assert.False(player.GetComponent<PhysGrabber>().grabbed);
+        Floor(() => new object[] { FloorKey, Ids, new[] { 5, 7, 6, 2 }, 0 });
+        var grabber = HostLevel.Players[0].GetComponent<PhysGrabber>();
+        item = new GameObject("Grab target").AddComponent<PhysGrabObject>();
+        item.transform.position = grabber.transform.position + Vector3.back * 4.8f;
+        grabber.RayCheck(true);
+        Assert.False(grabber.grabbed);
+        item.transform.position = grabber.transform.position + Vector3.back * 4.2f;
+        grabber.RayCheck(true);
+        Assert.Same(item, grabber.grabbedPhysGrabObject);
     }
 
     [Fact]

@@ -119,9 +119,10 @@ public class PhysGrabber : MonoBehaviour
     {
         if (!grab || grabbed || grabDisableTimer > 0f) return;
         Vector3 from = transform.position;
-        PhysGrabObject target = Object.FindObjectsOfType<PhysGrabObject>().Where(o => !o.dead && Vector3.Distance(o.transform.position, from) <= grabRange)
+        float reach = grabRange; // read here, in the method's own body, as the host game does
+        PhysGrabObject target = Object.FindObjectsOfType<PhysGrabObject>().Where(o => !o.dead && Vector3.Distance(o.transform.position, from) <= reach)
             .OrderBy(o => Vector3.Distance(o.transform.position, from)).FirstOrDefault();
-        StaticGrabObject fixedTarget = Object.FindObjectsOfType<StaticGrabObject>().Where(o => o.colliderTransform != null && Vector3.Distance(o.colliderTransform.position, from) <= grabRange)
+        StaticGrabObject fixedTarget = Object.FindObjectsOfType<StaticGrabObject>().Where(o => o.colliderTransform != null && Vector3.Distance(o.colliderTransform.position, from) <= reach)
             .OrderBy(o => Vector3.Distance(o.colliderTransform.position, from)).FirstOrDefault();
         if (fixedTarget != null && (target == null || Vector3.Distance(fixedTarget.colliderTransform.position, from) < Vector3.Distance(target.transform.position, from)))
         { grabbedStaticGrabObject = fixedTarget; grabbedObjectTransform = fixedTarget.colliderTransform; fixedTarget.playerGrabbing.Add(this); grabbed = true; return; }
