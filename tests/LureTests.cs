@@ -79,6 +79,13 @@ public class LureTests : IDisposable
         Assert.True(orb == null);
         SceneManager.LoadScene("Level 2");
         Assert.False(Host.Plugin.OrbSystem.Unlocked);
+        // Single player (no room): the forced orb is a level valuable too, and holding it with E unlocks the lure.
+        Host.NewLevel();
+        HostLevel.Generate();
+        orb = OrbScenario.FindOrb();
+        Assert.Equal(5000f, orb.dollarValueCurrent);
+        GrabAndPress(HostLevel.Players[0], orb, KeyCode.E);
+        Assert.True(Host.Plugin.OrbSystem.Unlocked);
         Assert.Empty(Frame.Errors);
     }
 

@@ -276,7 +276,7 @@ public class ValuableDirector : MonoBehaviour
             GameObject item = PhotonNetwork.InRoom
                 ? PhotonNetwork.InstantiateRoomObject(prefab.name, volume.transform.position, Quaternion.identity)
                 : Instantiate(prefab, volume.transform.position, Quaternion.identity);
-            if (item != null) spawned.Add(item.GetComponent<ValuableObject>());
+            if (item != null) { item.SetActive(true); spawned.Add(item.GetComponent<ValuableObject>()); } // active, as the room spawn's copy
             yield return null;
         }
     }
