@@ -111,7 +111,8 @@ public class AuraTests : IDisposable
     [Fact]
     public void Halos_AreRebuiltOnAQualityChange_AndCinematicChoosesTheBuild()
     {
-        Floor();
+        // Rouge: a sculpted Grise draws a smoke bank with no particle budget.
+        Floor(() => new object[] { FloorKey, Ids, new[] { 0, 0, 0, 0 }, 0 });
         var halo = Halo(HostLevel.Players[0]);
         int Budget(AuraHalo h) => h.GetComponentsInChildren<ParticleSystem>(true).Sum(p => p.main.maxParticles);
         int haute = Budget(halo);

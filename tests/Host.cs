@@ -20,6 +20,8 @@ internal static class Host
         Photon.Pun.PhotonNetwork.LeaveRoom();
         SceneManager.LoadScene("Level");
         Frame.Errors.Clear();
+        // The same rolls (auras, one-in-N spawns) whichever tests ran before.
+        Random.InitState(1);
         HostLevel.Build(players);
     }
 }
