@@ -245,9 +245,12 @@ internal sealed class CursedWeb(MonsterLure plugin)
         foreach (var tumble in UnityEngine.Object.FindObjectsOfType<PlayerTumble>())
         {
             var player = tumble.playerAvatar;
-            // This first sweep takes every other live, active player, with no distance check.
+            // This first sweep takes every other live, active player within the late arrivals' reach.
             if (player == null || player == actor || !player.isActiveAndEnabled || Dead(player)) continue;
             var top = player.transform.position + Vector3.up * 0.5f;
+            var feetOffset = player.transform.position - floor;
+            if (Mathf.Abs(feetOffset.y) > 2f || new Vector2(feetOffset.x, feetOffset.z).magnitude > 10f ||
+                Physics.Linecast(top, center, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore)) continue;
             if (authoritative)
             {
                 // Without both native methods, no player is stunned or captured on the

@@ -65,12 +65,14 @@ public class WebTests : IDisposable
         var web = WebScenario.CursedItem();
         Assert.Equal("Valuable Vase(Clone)", web.name);
         Assert.Equal(666f, web.dollarValueCurrent);
+        var far = HostLevel.Player("Player 3", new Vector3(60f, 0f, 60f), 3);
         PressE(host, web);
         Assert.True(web == null);
         Assert.True(Vector3.Distance(new Vector3(3f, 4f - 0.32f, 3f), CeilingWeb().position) < 0.01f);
         Assert.NotNull(CeilingWeb().GetComponent<BloodWebEffect>());
         Assert.True(guest.tumble.isTumbling);
         Assert.False(host.tumble.isTumbling);
+        Assert.False(far.tumble.isTumbling);
         As(guest);
         HostLevel.Step();
         Assert.True(ClientWebStatus.Locked);
