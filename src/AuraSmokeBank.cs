@@ -103,7 +103,7 @@ internal sealed class AuraSmokeBank : MonoBehaviour
         // it, the projection vanishes and camera up is used instead.
         var right = Vector3.ProjectOnPlane(camera.transform.right, viewDirection).normalized;
         if (right.sqrMagnitude < .001f) right = Vector3.ProjectOnPlane(camera.transform.up, viewDirection).normalized;
-        var up = Vector3.Cross(viewDirection, right);
+        var up = Vector3.Cross(right, viewDirection);
         // 0 for a level view and 1 looking straight down or up; this dims the smoke by up to 10%
         // and thickens the quads.
         var topDown = Mathf.SmoothStep(0f, 1f, Mathf.Abs(viewDirection.y));

@@ -460,6 +460,7 @@ namespace MonsterLure
 
             CreateLureVisual(targetPoint);
             SpellAudio.Play(_lureVisual!, "Orb_Spawning_Song", _lureVisual!.transform.position, false, 1f, 0f, 0f);
+            PlayComicSound(_boingClip);
 
             // The cooldown starts before any enemy is processed. The same clamped value is
             // broadcast with the point so other clients can time their own cooldown display.
@@ -554,6 +555,7 @@ namespace MonsterLure
         {
             CreateLureVisual(point);
             SpellAudio.Play(_lureVisual!, "Orb_Spawning_Song", _lureVisual!.transform.position, false, 1f, 0f, 0f);
+            PlayComicSound(_boingClip);
             _nextAvailableAt = Time.time + cooldown;
         }
 
