@@ -49,7 +49,7 @@ internal static class ForcedValuableSpawn
         }
 
         var volumes = Object.FindObjectsOfType<ValuableVolume>()
-            .Where(a => a.isActiveAndEnabled && a.VolumeType == ValuableVolume.Type.Tiny)
+            .Where(candidate => candidate.isActiveAndEnabled && candidate.VolumeType == ValuableVolume.Type.Tiny)
             .OrderBy(_ => Random.value);
         foreach (var volume in volumes)
         {
@@ -110,11 +110,11 @@ internal static class ForcedValuableSpawn
             : Object.Instantiate(prefab, position, rotation);
         // Null results when the instance is missing or lacks a ValuableObject; only a success is
         // logged.
-        var value = instance != null ? instance.GetComponent<ValuableObject>() : null;
-        if (value != null)
+        var valuable = instance != null ? instance.GetComponent<ValuableObject>() : null;
+        if (valuable != null)
         {
             MonsterLure.Logger.LogInfo($"MonsterLure forced spawn: created {path} at {position}.");
         }
-        return value;
+        return valuable;
     }
 }

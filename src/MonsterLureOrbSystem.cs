@@ -440,31 +440,31 @@ namespace MonsterLure
                     if (data.Length == 1 && data[0] is int actor && actor == PhotonNetwork.LocalPlayer.ActorNumber) { _remoteOrbView = 0; GrantLocal(); }
                     break;
                 case "castFx":
-                    if (data.Length == 2 && data[0] is Vector3 castPoint && data[1] is float radius)
-                        _plugin.PlaySharedCast(castPoint, radius);
+                    if (data.Length == 2 && data[0] is Vector3 castPoint && data[1] is float cooldown)
+                        _plugin.PlaySharedCast(castPoint, cooldown);
                     break;
                 case "beam":
-                    if (data.Length == 4 && data[0] is int beamActor && data[1] is Vector3 beamStart && data[2] is Vector3 beamTarget && data[3] is float speed)
-                        _plugin.ShowSharedBeam(beamActor, beamStart, beamTarget, speed);
+                    if (data.Length == 4 && data[0] is int enemyView && data[1] is Vector3 beamStart && data[2] is Vector3 beamTarget && data[3] is float duration)
+                        _plugin.ShowSharedBeam(enemyView, beamStart, beamTarget, duration);
                     break;
                 case "webFx":
-                    if (data.Length == 4 && data[0] is int webActor && data[1] is Vector3 left && data[2] is Vector3 right && data[3] is Vector3 aim)
+                    if (data.Length == 4 && data[0] is int actorView && data[1] is Vector3 start && data[2] is Vector3 ceiling && data[3] is Vector3 floor)
                     {
-                        PlayerAvatar avatar = PhotonView.Find(webActor)?.GetComponent<PlayerAvatar>();
-                        if (avatar != null) _web.PlayRemote(avatar, left, right, aim);
+                        PlayerAvatar avatar = PhotonView.Find(actorView)?.GetComponent<PlayerAvatar>();
+                        if (avatar != null) _web.PlayRemote(avatar, start, ceiling, floor);
                     }
                     break;
                 case "pop":
                     _plugin.PlaySharedPop();
                     break;
                 case "webCapture":
-                    // The duration must arrive as a double; a float fails this pattern and the
+                    // The expiry time must arrive as a double; a float fails this pattern and the
                     // capture is ignored.
-                    if (data.Length == 4 && data[0] is int captor && data[1] is Vector3 center && data[2] is double duration && data[3] is int reward)
+                    if (data.Length == 4 && data[0] is int targetView && data[1] is Vector3 webCeiling && data[2] is double expires && data[3] is int activatorView)
                     {
-                        ClientWebStatus.Capture(captor, reward, duration);
-                        PlayerAvatar avatar = PhotonView.Find(captor)?.GetComponent<PlayerAvatar>();
-                        if (avatar != null) _web.PlayCaptureRemote(avatar, center);
+                        ClientWebStatus.Capture(targetView, activatorView, expires);
+                        PlayerAvatar avatar = PhotonView.Find(targetView)?.GetComponent<PlayerAvatar>();
+                        if (avatar != null) _web.PlayCaptureRemote(avatar, webCeiling);
                     }
                     break;
             }

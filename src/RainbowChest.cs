@@ -85,14 +85,14 @@ internal static class RainbowChestDrop
         var mask = LayerMask.GetMask("Default", "Player") | SemiFunc.LayerMaskGetPhysGrabObject().value;
         foreach (var player in players)
         {
-            for (var contact = 0; contact < 48; contact++)
+            for (var probe = 0; probe < 48; probe++)
             {
-                var angle = contact * Mathf.PI / 8f;
-                // contact / 16 picks one of three rings with radii 3, 5 and 7, and each ring has
-                // 16 directions π/8 apart. For example, contact 17 tests direction π/8 at radius
+                var angle = probe * Mathf.PI / 8f;
+                // probe / 16 picks one of three rings with radii 3, 5 and 7, and each ring has
+                // 16 directions π/8 apart. For example, probe 17 tests direction π/8 at radius
                 // 5.
-                var ring = 3 + 2 * (contact / 16);
-                var sample = player.transform.position + new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)) * ring;
+                var radius = 3 + 2 * (probe / 16);
+                var sample = player.transform.position + new Vector3(Mathf.Cos(angle), 0, Mathf.Sin(angle)) * radius;
                 if (!NavMesh.SamplePosition(sample, out var navMeshHit, 1.5f, NavMesh.AllAreas)) continue;
                 // Lifts the spot so the bottom of the bounds sits 0.15 above the NavMesh. For
                 // example, a min.y of −0.2 raises it by 0.35.
