@@ -66,17 +66,17 @@ internal sealed class BloodWebEffect : MonoBehaviour
     {
         if (Time.time < _nextUpdate) return;
         _nextUpdate = Time.time + .05f;
-        for (var a = 0; a < 10; a++)
+        for (var index = 0; index < 10; index++)
         {
             var start = transform.position;
-            var end = transform.TransformPoint(_tips[a]);
+            var end = transform.TransformPoint(_tips[index]);
             var distance = Vector3.Distance(start, end);
             // Width is 2.5% of the vein length, kept between 0.009 and 0.14; a 2 m vein is 0.05
             // wide.
             var width = Mathf.Clamp(distance * .025f, .009f, .14f);
             // Pulse from 0 to 1, shifted per vein index so the beat travels around the web.
-            var beat = .5f + .5f * Mathf.Sin(Time.time * 5 - a);
-            var vein = _veins[a];
+            var beat = .5f + .5f * Mathf.Sin(Time.time * 5 - index);
+            var vein = _veins[index];
             vein.startWidth = width * (.7f + beat);
             vein.endWidth = width * .35f;
             vein.startColor = new Color(.7f + beat * .3f, .006f, .025f, .95f);
@@ -90,14 +90,14 @@ internal sealed class BloodWebEffect : MonoBehaviour
             }
             // Phase loops every 1/0.65 s, about 1.54 s. Squaring it makes the drop accelerate, and
             // alpha fades as 1 - phase.
-            var phase = Mathf.Repeat(Time.time * .65f + a * .137f, 1); var gravity = phase * phase;
-            // The drop starts 45%, 67% or 89% of the way along the vein, chosen by a % 3.
-            var dropStart = Vector3.Lerp(start, end, .45f + (a % 3) * .22f);
+            var phase = Mathf.Repeat(Time.time * .65f + index * .137f, 1); var gravity = phase * phase;
+            // The drop starts 45%, 67% or 89% of the way along the vein, chosen by index % 3.
+            var dropStart = Vector3.Lerp(start, end, .45f + (index % 3) * .22f);
             // On a ceiling a drop falls 30% of the vein length, clamped to 0.4 to 1.8; otherwise
             // it falls 0.18.
             var travel = _ceiling ? Mathf.Clamp(distance * .3f, .4f, 1.8f) : .18f;
             var drop = dropStart + Vector3.down * (gravity * travel);
-            var line = _drops[a]; line.SetPosition(0, drop); line.SetPosition(1, drop + Vector3.down * width * 3f);
+            var line = _drops[index]; line.SetPosition(0, drop); line.SetPosition(1, drop + Vector3.down * width * 3f);
             line.startWidth = width * .9f; line.endWidth = width * .15f;
             line.startColor = new Color(.85f, .005f, .015f, 1 - phase); line.endColor = new Color(.4f, 0, .015f, 1 - phase);
         }

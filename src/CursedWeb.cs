@@ -144,13 +144,13 @@ internal sealed class CursedWeb(MonsterLure plugin)
         else holder = _grab.playerGrabbing is not null &&
             _grab.playerGrabbing.Any(value => value != null && value.playerAvatar == actor);
         if (!holder) return;
-        var up = actor.transform.position + Vector3.up * 0.6f;
+        var origin = actor.transform.position + Vector3.up * 0.6f;
         RaycastHit hit;
         NavMeshHit land;
         // Needs a static ceiling within 12 units above the head, found on every layer but layer 2
         // and facing down (normal y at most -0.65), plus a navmesh point within 2 units of the
         // actor; otherwise the object stays intact.
-        if (!Physics.Raycast(up, Vector3.up, out hit, 12f, ~4, QueryTriggerInteraction.Ignore) || hit.normal.y > -0.65f || hit.collider.attachedRigidbody != null ||
+        if (!Physics.Raycast(origin, Vector3.up, out hit, 12f, ~4, QueryTriggerInteraction.Ignore) || hit.normal.y > -0.65f || hit.collider.attachedRigidbody != null ||
             !NavMesh.SamplePosition(actor.transform.position, out land, 2f, NavMesh.AllAreas))
         {
             MonsterLure.Logger.LogInfo("Toile Maudite: plafond ou sol navigable absent, objet conserve.");
@@ -214,7 +214,7 @@ internal sealed class CursedWeb(MonsterLure plugin)
             yield return null;
         }
         var wisps = new List<LineRenderer>();
-        const float cocoonRadius = 1f * 0.65f;
+        const float cocoonRadius = 0.65f;
         for (int i = 0; i < 6; i++)
         {
             // Six wisps are spaced 60° apart on a 0.65-unit circle around the centre, each hanging
@@ -321,7 +321,7 @@ internal sealed class CursedWeb(MonsterLure plugin)
             // pulse swings between 0 and 1 at about 0.64 Hz, scaling the web between 98% and 100%
             // and blending its colour between two reds.
             var pulse = 0.5f + 0.5f * Mathf.Sin(Time.time * 4f);
-            if (ceilingWeb != null) ceilingWeb.localScale = Vector3.one * 1f * (0.98f + pulse * 0.02f);
+            if (ceilingWeb != null) ceilingWeb.localScale = Vector3.one * (0.98f + pulse * 0.02f);
             if (_ceilingMaterial != null) _ceilingMaterial.color = Color.Lerp(new Color(0.42f, 0.015f, 0.24f), new Color(1f, 0.035f, 0.1f), pulse);
             for (int i = 0; i < wisps.Count; i++)
             {

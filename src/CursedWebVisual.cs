@@ -42,8 +42,8 @@ internal sealed class CursedWebVisual : MonoBehaviour
         for (var l = 0; l < limits.Length; l++)
         {
             var angle = l * Mathf.PI * 2 / limits.Length;
-            limits[l] = Physics.Raycast(parent.position, new Vector3(Mathf.Cos(angle), 0.0f, Mathf.Sin(angle)), out var hitDistance,
-                12, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore) ? Mathf.Max(0.15f, hitDistance.distance - 0.15f) : 12f;
+            limits[l] = Physics.Raycast(parent.position, new Vector3(Mathf.Cos(angle), 0.0f, Mathf.Sin(angle)), out var hit,
+                12, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore) ? Mathf.Max(0.15f, hit.distance - 0.15f) : 12f;
         }
         for (var i = 0; i < vertices.Length; i++)
         {
@@ -54,10 +54,10 @@ internal sealed class CursedWebVisual : MonoBehaviour
             // back to limits[0].
             var cursor = angle / (Mathf.PI * 2) * limits.Length;
             var index = Mathf.FloorToInt(cursor) % limits.Length;
-            var delta = Mathf.Lerp(limits[index], limits[(index + 1) % limits.Length], cursor - Mathf.Floor(cursor));
+            var limit = Mathf.Lerp(limits[index], limits[(index + 1) % limits.Length], cursor - Mathf.Floor(cursor));
             // A vertex at radius 1.3 in the asset lands at the measured limit distance; the depth
             // (z) is left unchanged.
-            vertices[i] = new Vector3(point.x * delta / 1.3f, point.y * delta / 1.3f, point.z);
+            vertices[i] = new Vector3(point.x * limit / 1.3f, point.y * limit / 1.3f, point.z);
         }
         mesh.vertices = vertices;
         mesh.RecalculateBounds();

@@ -412,9 +412,9 @@ internal sealed class MaskarnController : MonoBehaviour
     }
 
     /// <summary>
-    /// Accepts only a start later than the last one played. Elapsed is how far the start lies
+    /// Accepts only a start later than the last one played. Delay is how far the start lies
     /// ahead; both values passed are non-negative and at most one is nonzero. For example, if a
-    /// client receives a laugh scheduled at now+0.3 half a second later, elapsed is -0.2, so the
+    /// client receives a laugh scheduled at now+0.3 half a second later, delay is -0.2, so the
     /// second value is 0.2 and the first is 0.
     /// </summary>
     internal void PlayIdleLaugh(double start, float volume)
@@ -422,9 +422,9 @@ internal sealed class MaskarnController : MonoBehaviour
         if (!isActiveAndEnabled || _health == null || EnemyDead(_health) || start <= _lastIdleSound) return;
         _lastIdleSound = start;
         StopIdleLaugh();
-        var elapsed = start - PhotonNetwork.Time;
+        var delay = start - PhotonNetwork.Time;
         _idleLaugh = SpellAudio.Play(gameObject, "Maskarn_Idle_Echo", transform.position,
-            true, volume, (float)Math.Max(0d, elapsed), (float)Math.Max(0d, -elapsed));
+            true, volume, (float)Math.Max(0d, delay), (float)Math.Max(0d, -delay));
     }
 
     private void StopIdleLaugh()
@@ -444,9 +444,9 @@ internal sealed class MaskarnController : MonoBehaviour
         StopIdleLaugh();
         StopSighting();
         if (_laugh != null) _laugh.Stop();
-        var elapsed = start - PhotonNetwork.Time;
+        var delay = start - PhotonNetwork.Time;
         _sightingAudio = SpellAudio.Play(gameObject, "Maskarn_I_See_You", transform.position,
-            false, volume, (float)Math.Max(0d, elapsed), (float)Math.Max(0d, -elapsed));
+            false, volume, (float)Math.Max(0d, delay), (float)Math.Max(0d, -delay));
     }
 
     private void StopSighting()
@@ -467,9 +467,9 @@ internal sealed class MaskarnController : MonoBehaviour
         StopSighting();
         StopCastLaugh();
         if (_laugh != null) _laugh.Stop();
-        var elapsed = start - PhotonNetwork.Time;
+        var delay = start - PhotonNetwork.Time;
         _castLaughAudio = SpellAudio.Play(gameObject, "Maskarn_Cast_Laugh", transform.position,
-            false, volume, (float)Math.Max(0d, elapsed), (float)Math.Max(0d, -elapsed));
+            false, volume, (float)Math.Max(0d, delay), (float)Math.Max(0d, -delay));
     }
 
     private void StopCastLaugh()
@@ -506,8 +506,7 @@ internal sealed class MaskarnController : MonoBehaviour
             // ahead.
             if (elapsed >= 1.8 && Web == null)
             {
-                var webObject = new GameObject("Maskarn Cursed Web");
-                Web = webObject.AddComponent<MaskarnWeb>();
+                Web = new GameObject("Maskarn Cursed Web").AddComponent<MaskarnWeb>();
                 Web.Initialize(_id, _floor, _ceiling, PhotonNetwork.Time + 15d);
                 Snapshot();
                 if (MaskarnNetwork.CastLaughVolume.Value > 0f)
@@ -523,7 +522,7 @@ internal sealed class MaskarnController : MonoBehaviour
 
         PlayerAvatar playerAvatar = null;
         var vision = _enemy.GetComponent<EnemyVision>();
-        var distance = float.MaxValue;
+        var sqrDistance = float.MaxValue;
         // Only players this enemy's vision currently triggers are considered. The current target
         // wins at once, even if farther away; otherwise the nearest by squared distance is taken.
         foreach (var player in SemiFunc.PlayerGetList())
@@ -532,8 +531,8 @@ internal sealed class MaskarnController : MonoBehaviour
                 vision == null ||
                 !vision.VisionTriggered.TryGetValue(player.photonView.ViewID, out var triggered) || !triggered) continue;
             var d = (player.transform.position - transform.position).sqrMagnitude;
-            if (player == _target) { playerAvatar = player; distance = d; break; }
-            if (d < distance) { playerAvatar = player; distance = d; }
+            if (player == _target) { playerAvatar = player; sqrDistance = d; break; }
+            if (d < sqrDistance) { playerAvatar = player; sqrDistance = d; }
         }
 
         var visible = playerAvatar != null;
@@ -555,7 +554,7 @@ internal sealed class MaskarnController : MonoBehaviour
         }
         else if (_target != null && _target.isActiveAndEnabled && !Dead(_target) && Time.time - _lastSeenAt < 4f)
         {
-            playerAvatar = _target; distance = (_lastSeenPosition - transform.position).sqrMagnitude;
+            playerAvatar = _target; sqrDistance = (_lastSeenPosition - transform.position).sqrMagnitude;
         }
         else { _target = null; _sightingAnnounced = false; }
 
@@ -570,11 +569,11 @@ internal sealed class MaskarnController : MonoBehaviour
             if (GetComponent<EnemyStateRoaming>() == null && Time.time >= _nextRoam)
             {
                 _nextRoam = Time.time + 5f;
-                var level = LevelGenerator.Instance.LevelPathPoints;
-                if (level.Count > 0)
+                var pathPoints = LevelGenerator.Instance.LevelPathPoints;
+                if (pathPoints.Count > 0)
                 {
-                    var random = level[UnityEngine.Random.Range(0, level.Count)];
-                    if (random != null) _nav.SetDestination(random.transform.position);
+                    var point = pathPoints[UnityEngine.Random.Range(0, pathPoints.Count)];
+                    if (point != null) _nav.SetDestination(point.transform.position);
                 }
                 _nav.UpdateAgent(1.5f, 8f);
             }
@@ -592,7 +591,7 @@ internal sealed class MaskarnController : MonoBehaviour
         // With a close visible target and a solid ceiling at least 1.6 units above,
         // stop and raise the arm before spinning the web.
         if (visible && _sightingAudio == null &&
-            PhotonNetwork.Time - _phase >= 1.2 && distance <= 64f && Web == null &&
+            PhotonNetwork.Time - _phase >= 1.2 && sqrDistance <= 64f && Web == null &&
             PhotonNetwork.Time >= _nextCast)
         {
             // The ray starts 0.6 up and reaches 12 units on the Default layer. The hit must face

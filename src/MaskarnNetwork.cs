@@ -174,14 +174,14 @@ internal sealed class MaskarnNetwork : IDisposable
         MonsterLure.Logger.LogInfo($"Maskarn: base native chargee en asynchrone en {watch.ElapsedMilliseconds} ms, apres le loading.");
         PlayerAvatar player = PlayerAvatar.instance;
         if (player == null) yield break;
-        MethodInfo? lp = AccessTools.Method(typeof(SemiFunc), "LevelPointGetPlayerDistance");
+        MethodInfo? levelPointMethod = AccessTools.Method(typeof(SemiFunc), "LevelPointGetPlayerDistance");
         // Builds the argument list for either a 3- or 4-parameter form of
         // LevelPointGetPlayerDistance, found by reflection, around the player's position.
-        object[] lpValue = lp!.GetParameters().Length == 4 ? new object[] { player.transform.position, 12f, 45f, false } : new object[] { player.transform.position, 12f, 45f };
-        LevelPoint? level = lp!.Invoke(null, lpValue) as LevelPoint;
-        // The level point must have a NavMesh position within 2 units on any area (-1 mask), and
+        object[] arguments = levelPointMethod!.GetParameters().Length == 4 ? new object[] { player.transform.position, 12f, 45f, false } : new object[] { player.transform.position, 12f, 45f };
+        LevelPoint? spawnPoint = levelPointMethod!.Invoke(null, arguments) as LevelPoint;
+        // The level point must have a NavMesh position within 2 units on any area (NavMesh.AllAreas), and
         // the enemy is placed there.
-        if (level == null || !NavMesh.SamplePosition(level.transform.position, out NavMeshHit hit, 2f, -1)) { MonsterLure.Logger.LogWarning("Maskarn: aucun point de navigation sur pour l'apparition."); yield break; }
+        if (spawnPoint == null || !NavMesh.SamplePosition(spawnPoint.transform.position, out NavMeshHit hit, 2f, NavMesh.AllAreas)) { MonsterLure.Logger.LogWarning("Maskarn: aucun point de navigation sur pour l'apparition."); yield break; }
         watch.Restart();
         // The finally block clears the flag even if instantiation throws, so later unrelated
         // EnemyParent instances are not tagged.
@@ -209,8 +209,8 @@ internal sealed class MaskarnNetwork : IDisposable
         // Accepted only on a non-host client in a room, from the current master, with this event
         // code and the [Marker, action, data] shape.
         if (PhotonNetwork.InRoom && !PhotonNetwork.IsMasterClient && packet.Code == Code &&
-            packet.Sender == PhotonNetwork.MasterClient?.ActorNumber && packet.CustomData is object[] p && p.Length == 3 &&
-            p[0] is string marker && marker == Marker && p[1] is string action && p[2] is object[] data)
+            packet.Sender == PhotonNetwork.MasterClient?.ActorNumber && packet.CustomData is object[] payload && payload.Length == 3 &&
+            payload[0] is string marker && marker == Marker && payload[1] is string action && payload[2] is object[] data)
         {
             // Snapshots need 7 items with the id first; without a controller they are buffered,
             // but once 16 ids are waiting, further snapshots are dropped, even for ids already
@@ -220,26 +220,26 @@ internal sealed class MaskarnNetwork : IDisposable
                 if (Actors.TryGetValue(snapshotId, out MaskarnController? actor) && actor != null) actor.ApplySnapshot(data);
                 else if (_pending.Count < 16) _pending[snapshotId] = data;
             }
-            else if (action == "capture" && data.Length == 3 && data[0] is int captureEnemy && data[1] is int captureTarget && data[2] is double captureEnd)
+            else if (action == "capture" && data.Length == 3 && data[0] is int captureEnemy && data[1] is int captureTarget && data[2] is double captured)
             {
                 // Resolves the captured player from its PhotonView id; unknown ids are ignored.
                 PlayerAvatar? target = PhotonView.Find(captureTarget)?.GetComponent<PlayerAvatar>();
-                if (target != null && Actors.TryGetValue(captureEnemy, out MaskarnController? actor) && actor.Web != null) actor.Web.CaptureRemote(target, captureEnd);
+                if (target != null && Actors.TryGetValue(captureEnemy, out MaskarnController? actor) && actor.Web != null) actor.Web.CaptureRemote(target, captured);
             }
-            else if (action == "idleLaugh" && data.Length == 3 && data[0] is int idleEnemy && data[1] is double idleStart && data[2] is float idleDuration
-                && !float.IsNaN(idleDuration) && idleStart >= PhotonNetwork.Time - 5 && idleStart <= PhotonNetwork.Time + 1
+            else if (action == "idleLaugh" && data.Length == 3 && data[0] is int idleEnemy && data[1] is double idleStart && data[2] is float idleVolume
+                && !float.IsNaN(idleVolume) && idleStart >= PhotonNetwork.Time - 5 && idleStart <= PhotonNetwork.Time + 1
                 && Actors.TryGetValue(idleEnemy, out MaskarnController? idleActor) && idleActor != null)
-                idleActor.PlayIdleLaugh(idleStart, idleDuration);
+                idleActor.PlayIdleLaugh(idleStart, idleVolume);
             else if (action == "sighting" && data.Length == 3 && data[0] is int sightingEnemy && data[1] is double sightingStart
-                && data[2] is float sightingDuration && !float.IsNaN(sightingDuration)
+                && data[2] is float sightingVolume && !float.IsNaN(sightingVolume)
                 && sightingStart >= PhotonNetwork.Time - 4 && sightingStart <= PhotonNetwork.Time + 1
                 && Actors.TryGetValue(sightingEnemy, out MaskarnController? sightingActor) && sightingActor != null)
-                sightingActor.PlaySighting(sightingStart, sightingDuration);
+                sightingActor.PlaySighting(sightingStart, sightingVolume);
             else if (action == "castLaugh" && data.Length == 3 && data[0] is int laughEnemy && data[1] is double laughStart
-                && data[2] is float laughDuration && !float.IsNaN(laughDuration)
+                && data[2] is float laughVolume && !float.IsNaN(laughVolume)
                 && laughStart >= PhotonNetwork.Time - 5 && laughStart <= PhotonNetwork.Time + 1
                 && Actors.TryGetValue(laughEnemy, out MaskarnController? laughActor) && laughActor != null)
-                laughActor.PlayCastLaugh(laughStart, laughDuration);
+                laughActor.PlayCastLaugh(laughStart, laughVolume);
             else if (action == "poison" && data.Length == 1 && data[0] is int viewId)
             { PlayerAvatar? player = PhotonView.Find(viewId)?.GetComponent<PlayerAvatar>(); if (player != null) PoisonFlash.Show(player); }
         }

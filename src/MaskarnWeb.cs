@@ -165,12 +165,12 @@ internal sealed class MaskarnWeb : MonoBehaviour
         foreach (var victim in _victims.Values)
         {
             if (victim.Player == null || Dead(victim.Player)) continue;
-            Vector3 body = victim.Body != null ? victim.Body.transform.position : victim.Player.transform.position;
+            Vector3 bodyPosition = victim.Body != null ? victim.Body.transform.position : victim.Player.transform.position;
             victim.Strand.SetPosition(0, transform.position);
             // The middle point sways sideways by up to 0.1 units, six radians per second.
-            victim.Strand.SetPosition(1, Vector3.Lerp(transform.position, body, .5f) + Vector3.right *
+            victim.Strand.SetPosition(1, Vector3.Lerp(transform.position, bodyPosition, .5f) + Vector3.right *
                 Mathf.Sin(Time.time * 6f) * .1f);
-            victim.Strand.SetPosition(2, body);
+            victim.Strand.SetPosition(2, bodyPosition);
             if (!host) continue;
             // The budget is treated as a cumulative total over time held, capped at the end time;
             // dealing only the difference from Applied lets a late tick catch up and a final tick
