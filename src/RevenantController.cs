@@ -53,9 +53,6 @@ internal sealed class RevenantController : MonoBehaviour
     /// </summary>
     const float SearchMemory = 6.5f, SqueezeScale = .34f, SqueezeStep = .18f;
     const int SqueezeSteps = 20;
-    /// <summary>
-    /// PlayerGripHoldTime is also used in InvestigateNoise as a minimum travel of 1.6 m.
-    /// </summary>
     const float SqueezeSpeed = 2.35f, FloorTolerance = .26f, PlayerGripHoldTime = 1.6f, PlayerGripResistanceTime = 2.8f;
     /// <summary>
     /// Looks up PlayerTumble.TumbleSet by reflection, trying the three-bool overload before the
@@ -219,13 +216,13 @@ internal sealed class RevenantController : MonoBehaviour
     }
 
     /// <summary>
-    /// The cooldown is set before the kick starts and equals GrabMaxRange's value, 5.5 s. The kick
+    /// The 5.5 s cooldown is set before the kick starts. The kick
     /// point is locked to the player's low point, and only the early part of the windup refines it.
     /// </summary>
     bool TryBeginTableKick(PlayerAvatar player)
     {
         if (Time.time < _nextTableKick || !CanTableKickTarget(player)) return false;
-        _nextTableKick = Time.time + GrabMaxRange;
+        _nextTableKick = Time.time + 5.5f;
         _grabPoint = LowTarget(player);
         Stop();
         Enter(Phase.KickWindup);
@@ -317,11 +314,11 @@ internal sealed class RevenantController : MonoBehaviour
                 // The strike needs the low point between -0.2 and 0.72 m above the feet, within
                 // 2.2 m horizontally, and either in front (a dot product over 0.35) or almost
                 // directly under the revenant. The clearance sphere starts from a point at its
-                // upper right, with a radius of 0.11 (ContactTime's value).
+                // upper right, with a radius of 0.11.
                 bool height = offset.y is >= -.2f and <= .72f;
                 bool range = horizontal.sqrMagnitude <= GroundSlapRange * GroundSlapRange;
                 bool angle = horizontal.sqrMagnitude < .06f || Vector3.Dot(transform.forward, horizontal.normalized) > .35f;
-                if (height && range && angle && ClearStrike(center, point, player, ContactTime))
+                if (height && range && angle && ClearStrike(center, point, player, .11f))
                 {
                     _slapResolved = true;
                     // The impact point is stored so AnimateGroundCombo can keep the hand there
@@ -716,8 +713,8 @@ internal sealed class RevenantController : MonoBehaviour
     {
         StopSound(ref _searchAudio);
         // The offset lets a late client start partway into the clip. Volume is 0.45
-        // (GroundSlapStart's value) and range is 22 m.
-        _searchAudio = PlayVoice("Revenant_Search", GroundSlapStart, 22, offset);
+        // and range is 22 m.
+        _searchAudio = PlayVoice("Revenant_Search", .45f, 22, offset);
     }
     void PlaySlap()
     {
@@ -902,8 +899,8 @@ internal sealed class RevenantController : MonoBehaviour
         // to 0 by the end.
         float emergence = _phase == Phase.Warning
             ? Mathf.SmoothStep(0, 1, (elapsed / WakeDelay - .3f) / .38f) * (1 - Mathf.SmoothStep(0, 1, (elapsed / WakeDelay - .68f) / .32f)) : 0;
-        // Attack energy goes from 0.28 (GrabExtendTime's value) at no glow to 1 at full glow.
-        float attackEnergy = downed ? 0 : Mathf.Lerp(GrabExtendTime, 1, glow);
+        // Attack energy goes from 0.28 at no glow to 1 at full glow.
+        float attackEnergy = downed ? 0 : Mathf.Lerp(.28f, 1, glow);
         _electricAura?.Render(attackEnergy, ready, reach, emergence, _model.LeftShoulderPosition, _model.LeftHandPosition, Vector3.ClampMagnitude(movement / dt, 6));
         if (downed)
             _model.transform.localRotation = Quaternion.Euler(Mathf.SmoothStep(0, 86, elapsed / GroundSlapStart), 0, 0);
@@ -957,20 +954,18 @@ internal sealed class RevenantController : MonoBehaviour
     bool TryBeginGrab(PlayerAvatar player, float minRange)
     {
         if (Time.time < _nextGrab) return false;
-        // The local named horizontal holds the vertical gap; a player more than 1.45 m above or
-        // below is out of grab range.
-        float horizontal = Mathf.Abs(player.transform.position.y - transform.position.y);
-        if (horizontal > 1.45f) return false;
+        // A player more than 1.45 m above or below is out of grab range.
+        float verticalGap = Mathf.Abs(player.transform.position.y - transform.position.y);
+        if (verticalGap > 1.45f) return false;
         var aim = GrabAim(player);
-        var release = aim;
-        // distance is squared, matching the squared range limits. The arm must also reach to
+        // sqrDistance is squared, matching the squared range limits. The arm must also reach to
         // within about 0.19 m of the aim point (0.035 squared) before the grab starts.
-        float distance = (aim - transform.TransformPoint(GrabShoulder)).sqrMagnitude;
-        if (distance < minRange * minRange || distance > GrabMaxRange * GrabMaxRange || (ReachEnd(release) - release).sqrMagnitude > .035f) return false;
+        float sqrDistance = (aim - transform.TransformPoint(GrabShoulder)).sqrMagnitude;
+        if (sqrDistance < minRange * minRange || sqrDistance > GrabMaxRange * GrabMaxRange || (ReachEnd(aim) - aim).sqrMagnitude > .035f) return false;
         // The 13 s cooldown starts when the windup begins, so a missed grab uses it up too.
         Stop(); _nextGrab = Time.time + GrabCooldown;
         _caughtPlayer = null;
-        _grabPoint = release; Enter(Phase.GrabWindup); return true;
+        _grabPoint = aim; Enter(Phase.GrabWindup); return true;
     }
     void ThinkGrab(float elapsed)
     {
@@ -983,8 +978,8 @@ internal sealed class RevenantController : MonoBehaviour
                     RememberSighting(_target);
                     // During the first 76% of the windup (about 0.56 s) the aim leads the player
                     // by their observed velocity over 0.28 s. That lead is capped at 1.35 m
-                    // (WakeDelay's value) and clipped by ReachEnd.
-                    var targetHand = GrabAim(_target) + Vector3.ClampMagnitude(_observedVelocity * GrabExtendTime, WakeDelay);
+                    // and clipped by ReachEnd.
+                    var targetHand = GrabAim(_target) + Vector3.ClampMagnitude(_observedVelocity * GrabExtendTime, 1.35f);
                     Face(targetHand); _grabPoint = ReachEnd(targetHand);
                 }
                 if (elapsed >= GrabWindupTime) { _grabPoint = ReachEnd(_grabPoint); Enter(Phase.GrabExtend); }
@@ -1020,8 +1015,8 @@ internal sealed class RevenantController : MonoBehaviour
         bool clean = IsLoneSighting(player);
         // A clean pull uses (d - 1) × 4.2 clamped to 1.4–12; at 3 m that gives 8.4. A crowded pull
         // uses (d - 1.35) × 3.2 clamped to 3.5–11, with more lift and a shorter stun.
-        float speed = clean ? Mathf.Clamp((direction.magnitude - 1) * 4.2f, 1.4f, 12) : Mathf.Clamp((direction.magnitude - WakeDelay) * 3.2f, 3.5f, 11);
-        if (!ApplyTumble(player.tumble, direction.normalized * speed + Vector3.up * (clean ? GrabExtendTime : 1.05f), clean ? 1.23f : .78f)) return false;
+        float speed = clean ? Mathf.Clamp((direction.magnitude - 1) * 4.2f, 1.4f, 12) : Mathf.Clamp((direction.magnitude - 1.35f) * 3.2f, 3.5f, 11);
+        if (!ApplyTumble(player.tumble, direction.normalized * speed + Vector3.up * (clean ? .28f : 1.05f), clean ? 1.23f : .78f)) return false;
         // A crowded catch still pulls the player and keeps them as caught, but returns false. The
         // revenant then retracts with its hand following the player instead of slamming.
         _caughtPlayer = player; return clean;
@@ -1030,13 +1025,13 @@ internal sealed class RevenantController : MonoBehaviour
     {
         ready = reach = 0;
         if (_model == null || !IsGrabPhase(_phase)) return;
-        bool group = _phase == Phase.GroundCombo, held = (_phase == Phase.GrabRetract || group) && CanTarget(_caughtPlayer);
-        bool slapping = group && _lastSlap >= _phaseAt;
+        bool combo = _phase == Phase.GroundCombo, held = (_phase == Phase.GrabRetract || combo) && CanTarget(_caughtPlayer);
+        bool slapping = combo && _lastSlap >= _phaseAt;
         // contactAt is when the hand starts to withdraw. In the combo it is the slap time clamped
         // to 0.45–0.63 s, or 0.63 s with no slap. For a held retraction it is 0.24 s; otherwise it
         // is 0. Example: for a held retraction, reach stays 1 until 0.24 s and reaches 0 at 0.58
         // s.
-        float contactAt = group
+        float contactAt = combo
             ? (slapping ? Mathf.Clamp((float)(_lastSlap - _phaseAt), GroundSlapStart, GroundSlapEnd) : GroundSlapEnd)
             : held ? .24f : 0f;
         reach = _phase switch
@@ -1209,11 +1204,11 @@ internal sealed class RevenantController : MonoBehaviour
         _nextRoute = Time.time + .32f;
         // Routes toward a point ahead of the player: 23% of their velocity, capped at 1.5 m, used
         // only when that lead exceeds about 0.35 m and no wall lies between.
-        var velocity = Vector3.ClampMagnitude(_observedVelocity * .23f, 1.5f);
-        if (velocity.sqrMagnitude > .12f
+        var lead = Vector3.ClampMagnitude(_observedVelocity * .23f, 1.5f);
+        if (lead.sqrMagnitude > .12f
             && !Physics.Linecast(_lastSeenPosition + Vector3.up * .85f,
-                _lastSeenPosition + velocity + Vector3.up * .85f, _walls, QueryTriggerInteraction.Ignore)
-            && RouteTo(_lastSeenPosition + velocity, .9f)) return;
+                _lastSeenPosition + lead + Vector3.up * .85f, _walls, QueryTriggerInteraction.Ignore)
+            && RouteTo(_lastSeenPosition + lead, .9f)) return;
         if (!RouteTo(_lastSeenPosition, 1.4f)) TryBeginSqueeze(_lastSeenPosition);
     }
     bool SearchLastSighting()
@@ -1258,7 +1253,7 @@ internal sealed class RevenantController : MonoBehaviour
             var offset = player.transform.position - origin; float square = offset.sqrMagnitude;
             if (Mathf.Abs(offset.y) <= 1.5f && square < nearest) { nearest = square; destination = player.transform.position; }
         }
-        if (destination == origin || !RouteTo(destination, 1.2f, PlayerGripHoldTime)) return false;
+        if (destination == origin || !RouteTo(destination, 1.2f, 1.6f)) return false;
         _investigatingNoise = true; _heardUntil = now + 4.5f; _nextListen = now + 6; AdvanceNoiseSearch(); return true;
     }
     void AdvanceNoiseSearch()
