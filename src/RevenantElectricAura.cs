@@ -138,9 +138,9 @@ internal sealed class RevenantElectricAura : MonoBehaviour
         // Takes the object's position 0.13 seconds back along its velocity, in local space; with
         // no scaling, 10 units per second forward gives a point 1.3 units behind, which the next
         // step shortens to 0.65 along the same direction.
-        Vector3 localVelocity = transform.InverseTransformPoint(transform.position - worldVelocity * 0.13f);
-        float trailLengthSq = localVelocity.sqrMagnitude;
-        _wakeTrail = trailLengthSq > 0.65f * 0.65f ? localVelocity.normalized * 0.65f : localVelocity;
+        Vector3 trailOffset = transform.InverseTransformPoint(transform.position - worldVelocity * 0.13f);
+        float trailLengthSq = trailOffset.sqrMagnitude;
+        _wakeTrail = trailLengthSq > 0.65f * 0.65f ? trailOffset.normalized * 0.65f : trailOffset;
         _vertices.Clear(); _colors.Clear(); _uv.Clear(); _indices.Clear();
         // Power ignores alert, so the corona and the arm react only to charge and reach.
         float power = Mathf.Clamp01(Mathf.Max(charge, reach));
@@ -171,10 +171,10 @@ internal sealed class RevenantElectricAura : MonoBehaviour
     private void DrawFlameEnvelope(float time, float intensity, float power, float awakening, bool near)
     {
         // Angle of the viewer around the vertical axis, in the local XZ plane.
-        float elevation = Mathf.Atan2(_view.z, _view.x);
+        float viewerAzimuth = Mathf.Atan2(_view.z, _view.x);
         Vector3 trail = _wakeTrail;
         float brightness = Mathf.Clamp01(Mathf.Max(intensity, awakening));
-        for (int i0 = near ? 28 : 16, i = 0; i < i0; i++)
+        for (int count = near ? 28 : 16, i = 0; i < count; i++)
         {
             int seed = _seed + i * 5333;
             // Every fourth sheet uses the violet band and rises higher; every third is wider, sits
@@ -184,7 +184,7 @@ internal sealed class RevenantElectricAura : MonoBehaviour
             bool cyanAccent = i % 3 == 0;
             // Consecutive sheets are 2.399963 radians apart, so they spread around the body
             // without lining up.
-            float sign = i * 2.399963f + time * (cyanAccent ? -0.15f : 0.21f) + Random01(seed) * 0.41f;
+            float baseAngle = i * 2.399963f + time * (cyanAccent ? -0.15f : 0.21f) + Random01(seed) * 0.41f;
             float life = Mathf.Repeat(time * Mathf.Lerp(0.71f, 1.6f, Random01(seed + 47)) + Random01(seed + 91), 1f);
             // Unity's SmoothStep clamps its input, so riseIn reaches 1 once life passes about
             // 0.32, and fadeOut stays 1 until life reaches 0.5, then falls to 0 at 1.
@@ -200,7 +200,7 @@ internal sealed class RevenantElectricAura : MonoBehaviour
             // A sheet pointing straight at the viewer keeps only 8% of its opacity, while one at
             // 90 degrees or behind the body keeps all of it, so the silhouette shows and the front
             // stays clear.
-            float centered = Mathf.Max(0f, Mathf.Cos(sign - elevation));
+            float centered = Mathf.Max(0f, Mathf.Cos(baseAngle - viewerAzimuth));
             float atForwardEdge = 1f - 0.92f * centered * centered;
             float visible = (rare ? 0.4f : cyanAccent ? 0.57f : 0.74f) * atForwardEdge * pulse;
             visible *= Mathf.Lerp(0.61f, 1f, brightness) + 0.4f * awakening;
@@ -216,7 +216,7 @@ internal sealed class RevenantElectricAura : MonoBehaviour
                 // at full awakening.
                 float pressure = u * u * (0.22f + 0.13f * awakening);
                 float radius = BodyRadius(height) + (cyanAccent ? 0.22f : 0.12f) + pressure + flicker;
-                float angle = sign + 1.4f * flicker
+                float angle = baseAngle + 1.4f * flicker
                     + Mathf.Sin(geometry + u * 4.4f - time * 2.8f) * u * 0.14f;
                 _bolt[s] = new Vector3(Mathf.Cos(angle) * radius, height,
                     Mathf.Sin(angle) * radius * 0.72f) + trail * (u * u);
@@ -251,14 +251,14 @@ internal sealed class RevenantElectricAura : MonoBehaviour
     /// </summary>
     private void DrawSilverEdge(float time, float intensity, float awakening, bool near)
     {
-        float elevation = Mathf.Atan2(_view.z, _view.x);
+        float viewerAzimuth = Mathf.Atan2(_view.z, _view.x);
         for (int count = near ? 8 : 4, i = 0; i < count; i++)
         {
             int seed = _seed + i * 4987;
             // Streaks alternate between the two sides of the viewer direction, 1.51 to 2.08
             // radians away, which keeps them at or just past the silhouette.
             float orbitSign = i % 2 == 0 ? -1f : 1f;
-            float sign = elevation + orbitSign * (1.51f + 0.57f * Random01(seed + 3));
+            float baseAngle = viewerAzimuth + orbitSign * (1.51f + 0.57f * Random01(seed + 3));
             float life = Mathf.Repeat(time * (0.57f + Random01(seed) * 0.38f) + Random01(seed + 72), 1f);
             // The bottom climbs from 0.06 to 0.77 over each life cycle, while the tip stays fixed
             // for a given seed and awakening.
@@ -273,7 +273,7 @@ internal sealed class RevenantElectricAura : MonoBehaviour
                 float height = Mathf.Lerp(bottom, tip, u);
                 float phase = height * 6.6f - time * 11.3f + i * 1.5f;
                 float radius = BodyRadius(height) + 0.11f + 0.105f * u * u + Mathf.Sin(phase) * 0.057f;
-                float angle = sign + Mathf.Sin(phase * 0.7f) * 0.081f;
+                float angle = baseAngle + Mathf.Sin(phase * 0.7f) * 0.081f;
                 _bolt[s] = new Vector3(Mathf.Cos(angle) * radius, height,
                     Mathf.Sin(angle) * radius * 0.84f) + _wakeTrail * (0.55f * u * u);
             }
@@ -298,8 +298,8 @@ internal sealed class RevenantElectricAura : MonoBehaviour
             float angle = Random01(seed + cycle * 1951) * Mathf.PI * 2f + time * 0.16f;
             float radius = Mathf.Lerp(0.36f, 1.12f, Random01(seed + cycle * 7187));
             radius += life * (0.13f + 0.22f * awakening);
-            Vector3 tangent = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-            Vector3 center = tangent * radius + Vector3.up * (0.1f + Mathf.Lerp(1.6f, 3.2f, Random01(seed + 67)) * life);
+            Vector3 outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
+            Vector3 center = outward * radius + Vector3.up * (0.1f + Mathf.Lerp(1.6f, 3.2f, Random01(seed + 67)) * life);
             float size = Mathf.Lerp(0.008f, 0.028f, Random01(seed + 897));
             float visible = Mathf.Sin(Mathf.PI * life) * Mathf.Lerp(0.56f, 1f, intensity);
             center += _wakeTrail * (life * 0.7f);
@@ -307,7 +307,7 @@ internal sealed class RevenantElectricAura : MonoBehaviour
             // horizontal direction.
             _bolt[0] = center - Vector3.up * size * 3.2f;
             _bolt[1] = center;
-            _bolt[2] = center + Vector3.up * size * 2.8f + tangent * size * 0.8f;
+            _bolt[2] = center + Vector3.up * size * 2.8f + outward * size * 0.8f;
             Ribbon(3, size, visible, Spark, Spark);
         }
     }
@@ -350,14 +350,14 @@ internal sealed class RevenantElectricAura : MonoBehaviour
             // within a tick and then jumps, so bolts flicker instead of sliding, and the b offset
             // staggers the ticks between bolts.
             int cycle = Mathf.FloorToInt(time * (9f + 3f * power) + b * 0.31f);
-            float sign = b * 2.399963f + time * 0.24f + Random01(seed) * 0.29f;
+            float baseAngle = b * 2.399963f + time * 0.24f + Random01(seed) * 0.29f;
             float life = Mathf.Repeat(time * (0.43f + 0.3f * Random01(seed + 5)) + Random01(seed + 6), 1f);
             // Every third bolt, starting with the first, begins at the ground; the rest begin
             // between 0.14 and 0.9, depending on life.
             float bottom = b % 3 == 0 ? 0.035f : Mathf.Lerp(0.14f, 0.9f, life);
             float toTipFrame = Mathf.Lerp(1.25f, 2.68f, Random01(seed + 7));
             float tip = Mathf.Min(bottom + toTipFrame + 0.21f * power, 2.91f);
-            var subband = 0.035f + 0.018f * power;
+            var ribbonWidth = 0.035f + 0.018f * power;
             for (int s = 0; s < Samples; s++)
             {
                 float u = s / (Samples - 1f);
@@ -368,14 +368,14 @@ internal sealed class RevenantElectricAura : MonoBehaviour
                 // Seeded by tick and sample, this jag shifts both radius and angle at each sample,
                 // so the bolt re-jags every tick.
                 float radialChoice = (Random01(seed + cycle * 6271 + s * 733) - 0.5f) * (0.3f + power * 0.14f);
-                float diameter = 0.38f + 0.34f * taper + 0.18f * u * u + radialChoice;
-                float angle = sign + 0.32f * Mathf.Sin(4.3f * u + b) + radialChoice * 1.45f;
-                _bolt[s] = new Vector3(Mathf.Cos(angle) * diameter, height,
-                    Mathf.Sin(angle) * diameter * 0.85f);
+                float radius = 0.38f + 0.34f * taper + 0.18f * u * u + radialChoice;
+                float angle = baseAngle + 0.32f * Mathf.Sin(4.3f * u + b) + radialChoice * 1.45f;
+                _bolt[s] = new Vector3(Mathf.Cos(angle) * radius, height,
+                    Mathf.Sin(angle) * radius * 0.85f);
             }
-            // Sets the bolt's opacity between 74% and 100% each tick; the ribbon width is subband.
-            float width = Mathf.Lerp(0.74f, 1f, Random01(seed + cycle * 2399));
-            Ribbon(Samples, subband, visible * width, Filament, Filament);
+            // Sets the bolt's opacity between 74% and 100% each tick.
+            float opacity = Mathf.Lerp(0.74f, 1f, Random01(seed + cycle * 2399));
+            Ribbon(Samples, ribbonWidth, visible * opacity, Filament, Filament);
 
             // A short side arc forks off the main bolt itself instead of
             // separate atmospheric zigzags.
@@ -383,10 +383,10 @@ internal sealed class RevenantElectricAura : MonoBehaviour
             // Only near, even-numbered bolts fork, starting from sample 4 to 8 as chosen by the
             // tick; the point is copied out, and the main bolt has already been emitted before
             // BrokenArc overwrites _bolt.
-            Vector3 end = _bolt[4 + cycle % 5];
+            Vector3 forkStart = _bolt[4 + cycle % 5];
             // Horizontal direction outward from the vertical axis through that point.
-            Vector3 tangent = new Vector3(end.x, 0f, end.z).normalized;
-            BrokenArc(end, end + tangent * (0.27f + 0.2f * power) + Vector3.up * (0.28f + 0.1f * power),
+            Vector3 outward = new Vector3(forkStart.x, 0f, forkStart.z).normalized;
+            BrokenArc(forkStart, forkStart + outward * (0.27f + 0.2f * power) + Vector3.up * (0.28f + 0.1f * power),
                 seed + cycle * 8429, 0.085f, 0.047f + 0.017f * power, visible * 0.68f);
         }
 
@@ -397,8 +397,8 @@ internal sealed class RevenantElectricAura : MonoBehaviour
         {
             int seed = _seed + 11_321 + i * 601;
             float life = Mathf.Repeat(time * (1.17f + 0.4f * Random01(seed)) + i * 0.213f, 1f);
-            float sign = i * 2.399963f - time * 0.83f;
-            var dir = new Vector3(Mathf.Cos(sign), 0f, Mathf.Sin(sign));
+            float baseAngle = i * 2.399963f - time * 0.83f;
+            var dir = new Vector3(Mathf.Cos(baseAngle), 0f, Mathf.Sin(baseAngle));
             float taper = Mathf.Sin(Mathf.PI * life);
             var from = dir * (0.21f + life * 0.25f) + Vector3.up * 0.06f;
             var to = dir * (0.58f + life * 0.53f + power * 0.16f) + Vector3.up * (0.11f + 0.17f * taper);
@@ -439,8 +439,8 @@ internal sealed class RevenantElectricAura : MonoBehaviour
             Ribbon(Samples, 0.08f + 0.019f * power, Mathf.Lerp(0.5f, 0.97f, reach), Filament, Filament);
             // A real fork, not an adjacent copy, makes the charge read as divided lightning.
             Vector3 split = _bolt[8 + strand % 3];
-            float sign = strand * 1.57f + time * 5.5f;
-            Vector3 fork = u * Mathf.Sin(sign) + v * Mathf.Cos(sign);
+            float baseAngle = strand * 1.57f + time * 5.5f;
+            Vector3 fork = u * Mathf.Sin(baseAngle) + v * Mathf.Cos(baseAngle);
             BrokenArc(split, hand + fork * (0.22f + 0.14f * power), seed, 0.105f, 0.051f, reach * 0.92f);
         }
     }
@@ -574,10 +574,10 @@ internal sealed class RevenantElectricAura : MonoBehaviour
             // (flame band).
             float atlasV = (y + 0.5f) / 128f;
             // The bottom rows hold the ordinary filament; the flame band starts above them.
-            bool tipRow = atlasV >= 0.24f && atlasV < 0.79f;
-            bool violetRow = atlasV >= 0.52f & tipRow;
+            bool flameRow = atlasV >= 0.24f && atlasV < 0.79f;
+            bool violetRow = atlasV >= 0.52f & flameRow;
             bool whiteRow = atlasV >= 0.79f && atlasV < 0.9375f; // separate tiny white-hot sparks
-            bool sparkRow = atlasV >= 0.9375f; // silver leading edge
+            bool silverRow = atlasV >= 0.9375f; // silver leading edge
             // Position within the flame or violet band, clamped, so rows below the band's base
             // constant read 0.
             float v = Mathf.InverseLerp(violetRow ? VioletBase : FlameBase, violetRow ? VioletTip : FlameTip, atlasV);
@@ -587,23 +587,23 @@ internal sealed class RevenantElectricAura : MonoBehaviour
                 float side = 2f * u - 1f;
                 // In the flame bands the filament center wanders sideways with two sine terms, so
                 // the bright line zigzags along the ribbon.
-                float switchback = tipRow ? 0.095f * Mathf.Sin(v * 19f + (violetRow ? 4f : 0f)) +
+                float switchback = flameRow ? 0.095f * Mathf.Sin(v * 19f + (violetRow ? 4f : 0f)) +
                     0.055f * Mathf.Sin(v * 41f + 1f) : 0f;
                 float distance = Mathf.Abs(side - switchback);
                 // A bright filament with a wider luminous skirt.
-                float core = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(tipRow ? 0.09f : 0.065f,
-                    tipRow ? 0.36f : 0.19f, distance));
+                float core = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(flameRow ? 0.09f : 0.065f,
+                    flameRow ? 0.36f : 0.19f, distance));
                 // Gaussian skirt, forced to zero across the outer quarter on each side so the
                 // ribbon edges are transparent.
-                float soft = Mathf.Exp(-distance * distance * (tipRow ? 3.8f : 5.3f)) *
+                float soft = Mathf.Exp(-distance * distance * (flameRow ? 3.8f : 5.3f)) *
                     Mathf.Clamp01((1f - Mathf.Abs(side)) * 4f);
-                float noise = tipRow ? 0.68f + 0.32f * Mathf.PerlinNoise(u * 6.4f + 1.1f,
+                float noise = flameRow ? 0.68f + 0.32f * Mathf.PerlinNoise(u * 6.4f + 1.1f,
                     v * 13f + (violetRow ? 6f : 2f)) : 1f;
                 Color deep = violetRow ? new Color(0.31f, 0.13f, 0.83f) : new Color(0.12f, 0.37f, 0.99f);
                 Color luminous = violetRow ? new Color(0.61f, 0.41f, 1f) : new Color(0.26f, 0.83f, 1f);
-                Color hot = violetRow ? new Color(0.77f, 0.61f, 1f) : (tipRow ? new Color(0.66f, 0.93f, 1f) :
+                Color hot = violetRow ? new Color(0.77f, 0.61f, 1f) : (flameRow ? new Color(0.66f, 0.93f, 1f) :
                     new Color(0.91f, 0.98f, 1f));
-                if (sparkRow)
+                if (silverRow)
                 {
                     // Preserve the old leading-edge image: a cool edge with a pale core, not a flat white bar.
                     deep = new Color(0.37f, 0.61f, 0.93f);
@@ -612,9 +612,9 @@ internal sealed class RevenantElectricAura : MonoBehaviour
                 // Shifts from deep toward luminous near the filament, then toward hot, or toward
                 // white in the top two bands, by core strength.
                 Color rgb = Color.Lerp(Color.Lerp(deep, luminous, Mathf.Clamp01(1f - distance * 1.17f)),
-                    whiteRow || sparkRow ? Color.white : hot, core);
-                rgb.a = Mathf.Clamp01(Mathf.Max(core * (tipRow ? 0.8f : 0.95f), soft *
-                    (tipRow ? 0.62f : 0.51f)) * noise);
+                    whiteRow || silverRow ? Color.white : hot, core);
+                rgb.a = Mathf.Clamp01(Mathf.Max(core * (flameRow ? 0.8f : 0.95f), soft *
+                    (flameRow ? 0.62f : 0.51f)) * noise);
                 px[y * 128 + x] = rgb;
             }
         }

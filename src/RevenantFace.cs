@@ -129,7 +129,6 @@ sealed class RevenantFace
 
         float leftEye = Region(x, y, 478f, 100f, 16f, 13f);
         float rightEye = Region(x, y, 519f, 92f, 16f, 13f);
-        float centerX = point.x / MetersPerPixel + ReferenceCenter;
         // Each eye region drives a vertical offset that grows linearly with y past its centre,
         // plus a push along negative z.
         Vector3 blink = new(0f,
@@ -154,7 +153,7 @@ sealed class RevenantFace
         float chin = SmoothRange(134f,
                                  175f,
                                  y) * (1f - SmoothRange(184f, 205f, y)) *
-            (1f - SmoothRange(24f, 52f, Mathf.Abs(centerX - 503f)));
+            (1f - SmoothRange(24f, 52f, Mathf.Abs(x - 503f)));
         float lowerLip = Region(x, y, 502f, 148f, 25f, 12f);
         float upperLip = Region(x, y, 502f, 133f, 21f, 10f);
         Vector3 jaw = new(0f,

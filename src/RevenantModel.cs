@@ -142,15 +142,15 @@ namespace MonsterLure
                 if (pivot.sqrMagnitude > 16f)
                     throw new InvalidDataException("Position d’articulation invalide.");
                 // One submesh per material, so a group holds one to three submeshes.
-                int groupCount = r.ReadInt32();
-                if (groupCount < 1 || groupCount > _materials.Length)
+                int submeshCount = r.ReadInt32();
+                if (submeshCount < 1 || submeshCount > _materials.Length)
                     throw new InvalidDataException("Matériaux invalides.");
                 var vertices = new List<Vector3>();
                 var normals = new List<Vector3>();
                 var uvs = new List<Vector2>();
-                var triangles = new int[groupCount][];
-                var segmentMaterials = new Material[groupCount];
-                for (int m = 0; m < groupCount; m++)
+                var triangles = new int[submeshCount][];
+                var segmentMaterials = new Material[submeshCount];
+                for (int m = 0; m < submeshCount; m++)
                 {
                     int material = r.ReadInt32(), count = r.ReadInt32();
                     // Each cap is written as a subtraction from its limit so the sums cannot
@@ -165,7 +165,7 @@ namespace MonsterLure
                     sawSignal |= material == Signal;
                     sawTextured |= material == Textured;
                     total += count;
-                    var triangle = new int[count];
+                    var indices = new int[count];
                     for (int v = 0; v < count; v++)
                     {
                         Vector3 point = ReadVector(r), normal = ReadVector(r);
@@ -178,21 +178,21 @@ namespace MonsterLure
                             throw new InvalidDataException("Sommet ou coordonnées de texture invalides.");
                         // Triangles are unindexed: each vertex in the stream is a new corner, so
                         // indices count up across all submeshes of the group.
-                        triangle[v] = vertices.Count;
+                        indices[v] = vertices.Count;
                         vertices.Add(point);
                         normals.Add(normal);
                         uvs.Add(new Vector2(u, vv));
                     }
                     segmentMaterials[m] = _materials[material];
-                    triangles[m] = triangle;
+                    triangles[m] = indices;
                 }
                 var mesh = new Mesh { name = "Revenant segment " + g };
                 _meshes.Add(mesh);
                 mesh.SetVertices(vertices);
                 mesh.SetNormals(normals);
                 mesh.SetUVs(0, uvs);
-                mesh.subMeshCount = groupCount;
-                for (int m = 0; m < groupCount; m++)
+                mesh.subMeshCount = submeshCount;
+                for (int m = 0; m < submeshCount; m++)
                     mesh.SetTriangles(triangles[m], m, false);
                 mesh.RecalculateBounds();
                 // Groups 3 and 4 hang from the hips, whose origin is the model origin, so their
@@ -389,8 +389,8 @@ namespace MonsterLure
             float legSwing = (23f + 15f * hurried) * stride;
             // The left knee bends while cos is negative and the right while it is positive, so the
             // legs alternate, and side mirrors the balance terms.
-            PoseLeg(_limbs[2], legSwing, hipSwing * Mathf.Max(0f, -step), cross, 1f);
-            PoseLeg(_limbs[3], -legSwing, hipSwing * Mathf.Max(0f, step), cross, -1f);
+            PoseLeg(_limbs[LeftLeg], legSwing, hipSwing * Mathf.Max(0f, -step), cross, 1f);
+            PoseLeg(_limbs[RightLeg], -legSwing, hipSwing * Mathf.Max(0f, step), cross, -1f);
             _head.localRotation = Quaternion.Euler(
                 stunned ? 19f : -7f * alert - 4f * hurried + 3f * bob - breathe
                     + 7f * right,
@@ -447,8 +447,8 @@ namespace MonsterLure
         {
             if (!_built || pose == 0f) return;
             // A negative pose is the wind-up and a positive one the kick. At most one weight is
-            // nonzero, so left + right equals |pose| clamped to 1.
-            float left = Mathf.Clamp01(-pose), right = Mathf.Clamp01(pose);
+            // nonzero, so windup + kick equals |pose| clamped to 1.
+            float windup = Mathf.Clamp01(-pose), kick = Mathf.Clamp01(pose);
             Vector3 local = transform.InverseTransformPoint(worldPoint);
             Vector3 flat = new Vector3(local.x, 0f, local.z);
             // A target within 0.1 horizontally gives no usable direction, so local forward is
@@ -463,19 +463,19 @@ namespace MonsterLure
             // kicking foot's contact point.
             Vector3 above = struck.ContactPosition - forward * .22f + transform.up * .48f;
 
-            _hips.localPosition += flat * (.46f * right - .11f * left)
-                + new Vector3(-.13f * left - .1f * right, -.23f * left - .31f * right, 0f);
-            _chest.localRotation *= Quaternion.Euler(22f * left + 31f * right,
-                -8f * left + 11f * right, 12f * left + 8f * right);
-            _head.localRotation *= Quaternion.Euler(15f * left + 21f * right, 0f, -4f * right);
+            _hips.localPosition += flat * (.46f * kick - .11f * windup)
+                + new Vector3(-.13f * windup - .1f * kick, -.23f * windup - .31f * kick, 0f);
+            _chest.localRotation *= Quaternion.Euler(22f * windup + 31f * kick,
+                -8f * windup + 11f * kick, 12f * windup + 8f * kick);
+            _head.localRotation *= Quaternion.Euler(15f * windup + 21f * kick, 0f, -4f * kick);
             _limbs[LeftArm].Pose(
-                new Vector3(-10f * left - 23f * right, -8f * right,
-                    -14f * left - 29f * right),
-                -24f * left - 16f * right, Vector3.zero);
+                new Vector3(-10f * windup - 23f * kick, -8f * kick,
+                    -14f * windup - 29f * kick),
+                -24f * windup - 16f * kick, Vector3.zero);
             _limbs[RightArm].Pose(
-                new Vector3(12f * left + 28f * right, 8f * right,
-                    17f * left + 33f * right),
-                -26f * left - 12f * right, Vector3.zero);
+                new Vector3(12f * windup + 28f * kick, 8f * kick,
+                    17f * windup + 33f * kick),
+                -26f * windup - 12f * kick, Vector3.zero);
             rooted.PlaceContact(plant, transform.rotation,
                 transform.forward, 1f, 1.4f);
 
@@ -484,23 +484,23 @@ namespace MonsterLure
             Vector3 target = transform.TransformPoint(local);
             Vector3 beside = forward + transform.right * .28f;
             struck.PlaceContact(pose < 0f ? above : target,
-                heading * Quaternion.Euler(-18f * left - 8f * right, 0f, 0f),
-                beside, left + right, 1.9f);
+                heading * Quaternion.Euler(-18f * windup - 8f * kick, 0f, 0f),
+                beside, windup + kick, 1.9f);
         }
 
         internal void PoseGroundSlap(Vector3 worldPoint, float pose)
         {
             if (!_built || pose == 0f) return;
-            float wrist = Mathf.Clamp01(-pose), plant = Mathf.Clamp01(pose);
+            float windup = Mathf.Clamp01(-pose), plant = Mathf.Clamp01(pose);
             RevenantLimb limb = _limbs[RightArm];
-            _head.localRotation *= Quaternion.Euler(-7f * wrist
-                + 20f * plant, 5f * wrist + 9f * plant, 0f);
+            _head.localRotation *= Quaternion.Euler(-7f * windup
+                + 20f * plant, 5f * windup + 9f * plant, 0f);
             // The wind-up uses a fixed arm pose and skips contact placement.
-            if (wrist > 0f)
+            if (windup > 0f)
             {
-                limb.Pose(new Vector3(-98f * wrist, 14f * wrist,
-                        36f * wrist),
-                    -65f * wrist, new Vector3(28f * wrist, 0f, -11f * wrist));
+                limb.Pose(new Vector3(-98f * windup, 14f * windup,
+                        36f * windup),
+                    -65f * windup, new Vector3(28f * windup, 0f, -11f * windup));
                 return;
             }
             Vector3 inward = worldPoint - limb.RootPosition;
