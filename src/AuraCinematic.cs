@@ -56,7 +56,7 @@ internal sealed class AuraCinematic : MonoBehaviour
     private ParticleSystem _motes;
     private readonly List<LineRenderer> _ribbons = [];
     private Material _veilMaterial;
-    private Material _lightMaterial;
+    private Material _filamentMaterial;
     private Material _moteMaterial;
     private Texture2D _moteTexture;
     /// <summary>
@@ -154,7 +154,7 @@ internal sealed class AuraCinematic : MonoBehaviour
             name = "Cinematic aura shaded veil",
             mainTexture = _volumeTexture
         };
-        _lightMaterial = new Material(additive) { name = "Cinematic aura filament", mainTexture = _filamentTexture };
+        _filamentMaterial = new Material(additive) { name = "Cinematic aura filament", mainTexture = _filamentTexture };
         _moteMaterial = new Material(additive) { name = "Aura glints", mainTexture = _moteTexture };
         // The profile gain becomes a grey tint that scales brightness; it is only set where the
         // shader exposes _TintColor.
@@ -163,9 +163,9 @@ internal sealed class AuraCinematic : MonoBehaviour
         {
             _veilMaterial.SetColor("_TintColor", highlights);
         }
-        if (_lightMaterial.HasProperty("_TintColor"))
+        if (_filamentMaterial.HasProperty("_TintColor"))
         {
-            _lightMaterial.SetColor("_TintColor", highlights);
+            _filamentMaterial.SetColor("_TintColor", highlights);
         }
         if (_moteMaterial.HasProperty("_TintColor"))
         {
@@ -215,7 +215,7 @@ internal sealed class AuraCinematic : MonoBehaviour
             GameObject ribbonObject = new("Flowing aura strand");
             ribbonObject.transform.SetParent(transform, false);
             LineRenderer ribbon = ribbonObject.AddComponent<LineRenderer>();
-            ribbon.sharedMaterial = _lightMaterial;
+            ribbon.sharedMaterial = _filamentMaterial;
             ribbon.useWorldSpace = false;
             ribbon.positionCount = _points.Length;
             // The width set here is reset on each throttled update, where local auras also widen
@@ -319,8 +319,7 @@ internal sealed class AuraCinematic : MonoBehaviour
         velocity.space = ParticleSystemSimulationSpace.Local;
         // Upward drift is the profile rise scaled to 38% locally and 70% remotely; sculpted tuning
         // may replace it.
-        float rise = _profile.Rise * (_local ? .38f : .7f);
-        velocity.y = rise;
+        velocity.y = _profile.Rise * (_local ? .38f : .7f);
         velocity.orbitalY = _profile.Orbit;
         // Motes drift slightly outward, while veil puffs drift slightly inward toward the body.
         velocity.radial = motes ? .035f : -.025f;
@@ -751,26 +750,26 @@ internal sealed class AuraCinematic : MonoBehaviour
         Vector3 currentPosition = _player.transform.position;
         // Displacement since the last throttled update, not a per-second velocity; vertical
         // movement is ignored so jumps and falls do not bend the aura.
-        Vector3 velocity = currentPosition - _previousPosition;
+        Vector3 displacement = currentPosition - _previousPosition;
         _previousPosition = currentPosition;
-        velocity.y = 0;
+        displacement.y = 0;
         // A jump of more than 2 units (squared length over 4), or a zero step, gives no wake.
         // Otherwise the target is the opposite speed × .035 capped at .16; moving .1 in .05 s is 2
         // units/s, giving .07, while 5 units/s gives .175, capped to .16.
-        Vector3 targetWake = velocity.sqrMagnitude > 4f || delta <= .0001f
+        Vector3 targetWake = displacement.sqrMagnitude > 4f || delta <= .0001f
             ? Vector3.zero
-            : Vector3.ClampMagnitude(-velocity / delta * .035f, .16f);
+            : Vector3.ClampMagnitude(-displacement / delta * .035f, .16f);
         // Frame-rate independent easing; with a .05 s step it closes 1 − e^(−.35) ≈ 30% of the
         // remaining gap.
         _wake = Vector3.Lerp(_wake, targetWake, 1f - Mathf.Exp(-delta * 7f));
         // Ribbons and the sculpture work in this object's local space, so the wake is turned into
         // local coordinates once here.
         _localWake = transform.InverseTransformDirection(_wake);
-        if (_lightMaterial != null)
+        if (_filamentMaterial != null)
         {
             // Scrolls the filament texture along the strands, faster for auras with a larger orbit
             // value.
-            _lightMaterial.mainTextureOffset = new Vector2(Mathf.Repeat(-Time.time * (.045f + _profile.Orbit * .09f), 1), 0);
+            _filamentMaterial.mainTextureOffset = new Vector2(Mathf.Repeat(-Time.time * (.045f + _profile.Orbit * .09f), 1), 0);
         }
         // Distance to the local player; it is 0 when no local player exists, and also for the
         // local player's own aura.
@@ -1004,7 +1003,7 @@ internal sealed class AuraCinematic : MonoBehaviour
         {
             return _aura is 10 or 15 ? 14 : 8;
         }
-        int rate = _aura switch
+        return _aura switch
         {
             0 => 15, // Glowing ember skin
             1 => 10, // Stone motes
@@ -1024,7 +1023,6 @@ internal sealed class AuraCinematic : MonoBehaviour
             15 => 13, // Glitter
             _ => 6
         };
-        return rate;
     }
 
     /// <summary>
@@ -1107,16 +1105,16 @@ internal sealed class AuraCinematic : MonoBehaviour
                 height = -.55f + u * 1.55f + .1f * Mathf.Sin(u * 12 + angle);
                 break;
             case 6:
-                float pulse = u * Mathf.PI * 2;
-                float petalTurn = time * .3f + angle;
+                float heartAngle = u * Mathf.PI * 2;
+                float heartTurn = time * .3f + angle;
                 // Parametric heart curve: sin³ for the sideways offset and the four-cosine sum for
                 // height. It is turned about the vertical axis and pushed out to radius .57, with
                 // strands stacked .38 apart.
-                float radial = .22f * Mathf.Pow(Mathf.Sin(pulse), 3);
-                float petalHeight = .017f * (13 * Mathf.Cos(pulse) - 5 * Mathf.Cos(2 * pulse) -
-                                             2 * Mathf.Cos(3 * pulse) - Mathf.Cos(4 * pulse));
-                return Fit(new Vector3(Mathf.Cos(petalTurn) * .57f - Mathf.Sin(petalTurn) * radial,
-                    -.05f + strand * .38f + petalHeight, Mathf.Sin(petalTurn) * .57f + Mathf.Cos(petalTurn) * radial));
+                float radial = .22f * Mathf.Pow(Mathf.Sin(heartAngle), 3);
+                float heartHeight = .017f * (13 * Mathf.Cos(heartAngle) - 5 * Mathf.Cos(2 * heartAngle) -
+                                             2 * Mathf.Cos(3 * heartAngle) - Mathf.Cos(4 * heartAngle));
+                return Fit(new Vector3(Mathf.Cos(heartTurn) * .57f - Mathf.Sin(heartTurn) * radial,
+                    -.05f + strand * .38f + heartHeight, Mathf.Sin(heartTurn) * .57f + Mathf.Cos(heartTurn) * radial));
             case 7:
                 if (strand == 0)
                 {
@@ -1318,9 +1316,9 @@ internal sealed class AuraCinematic : MonoBehaviour
         {
             Destroy(_veilMaterial);
         }
-        if (_lightMaterial != null)
+        if (_filamentMaterial != null)
         {
-            Destroy(_lightMaterial);
+            Destroy(_filamentMaterial);
         }
         if (_moteMaterial != null)
         {

@@ -37,7 +37,7 @@ internal sealed class AuraElements : MonoBehaviour
     private readonly float[] _nextGradient = new float[3];
     private Mesh _mesh;
     private Material _material;
-    private Texture2D _leafTexture;
+    private Texture2D _elementTexture;
     private bool _authored;
     private Material _ribbonMaterial;
     private Texture2D _ribbonTexture;
@@ -71,7 +71,7 @@ internal sealed class AuraElements : MonoBehaviour
         // Per-player phase offset so auras of different players do not move in step; for example
         // an instance ID of -12345 gives 345 * 0.017 = 5.865.
         _phase = Mathf.Abs(player.GetInstanceID() % 1000) * 0.017f;
-        _authored = AuraArt.TryLoad(aura, out _mesh, out _leafTexture);
+        _authored = AuraArt.TryLoad(aura, out _mesh, out _elementTexture);
         Shader shader = null;
         // Only authored art and the leaf theme get a lit shader. The URP Lit shader is tried only
         // while a render pipeline asset is active, with Standard as the next choice.
@@ -94,7 +94,7 @@ internal sealed class AuraElements : MonoBehaviour
         _material = new Material(shader) { name = $"Aura {Themes[aura]}" };
         if (_authored)
         {
-            _material.mainTexture = _leafTexture;
+            _material.mainTexture = _elementTexture;
             _material.color = Color.white;
             // Themes 10, 11, 14 and 15 get a metallic look and the water-like theme 4 shares their
             // higher smoothness; themes 0, 1, 2, 5 and 9 glow strongly (0.8) and the rest only
@@ -123,7 +123,7 @@ internal sealed class AuraElements : MonoBehaviour
                 // The keyword and emission map make the texture itself glow, scaled by the
                 // emission strength.
                 _material.EnableKeyword("_EMISSION");
-                _material.SetTexture("_EmissionMap", _leafTexture);
+                _material.SetTexture("_EmissionMap", _elementTexture);
                 _material.SetColor("_EmissionColor", Color.white * emission);
             }
         }
@@ -132,15 +132,15 @@ internal sealed class AuraElements : MonoBehaviour
             // Leaf theme without authored art: builds its mesh and texture at runtime and gives
             // them a very dim green emission.
             _mesh = AuraLeaf.BuildMesh();
-            _leafTexture = AuraLeaf.BuildTexture();
-            _material.mainTexture = _leafTexture;
+            _elementTexture = AuraLeaf.BuildTexture();
+            _material.mainTexture = _elementTexture;
             _material.color = Color.white;
             if (_material.HasProperty("_Glossiness")) _material.SetFloat("_Glossiness", 0.22f);
             if (_material.HasProperty("_Metallic")) _material.SetFloat("_Metallic", 0f);
             if (_material.HasProperty("_EmissionColor"))
             {
                 _material.EnableKeyword("_EMISSION");
-                _material.SetTexture("_EmissionMap", _leafTexture);
+                _material.SetTexture("_EmissionMap", _elementTexture);
                 _material.SetColor("_EmissionColor", new Color(0.04f, 0.06f, 0.02f));
             }
         }
@@ -228,10 +228,10 @@ internal sealed class AuraElements : MonoBehaviour
             // A fixed step of about 2.4 radians between indices spreads consecutive elements
             // around the ring without clustering.
             float theta = index * 2.399963f;
-            // Used as the angular speed below, despite its name: leaves turn at 0.65 rad/s and
-            // other themes at 0.35 + 0.035 per theme index, so theme 10 turns at 0.7 rad/s.
-            float radius = _aura == 3 ? 0.65f : 0.35f + _aura * 0.035f;
-            float angle = theta + time * radius;
+            // Leaves turn at 0.65 rad/s and other themes at 0.35 + 0.035 per theme index, so theme
+            // 10 turns at 0.7 rad/s.
+            float angularSpeed = _aura == 3 ? 0.65f : 0.35f + _aura * 0.035f;
+            float angle = theta + time * angularSpeed;
             float crownRadius = 0.55f + 0.1f * Mathf.Sin(time * 0.7f + theta);
             // Elements are stacked on 4 levels from -0.18 to 0.18 around the local player and on 6
             // levels from -0.55 to 0.75 around others, so the local view stays close to the
@@ -669,6 +669,6 @@ internal sealed class AuraElements : MonoBehaviour
         if (_ribbonTexture != null) Destroy(_ribbonTexture);
         if (_mesh != null) Destroy(_mesh);
         if (_material != null) Destroy(_material);
-        if (_leafTexture != null) Destroy(_leafTexture);
+        if (_elementTexture != null) Destroy(_elementTexture);
     }
 }

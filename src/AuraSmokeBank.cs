@@ -88,13 +88,13 @@ internal sealed class AuraSmokeBank : MonoBehaviour
             _ => 12
         };
         if (_count != count) SetCount(count);
-        var base2 = feet + Vector3.up * .15f;
+        var ringBase = feet + Vector3.up * .15f;
         var cameraPosition = camera.transform.position;
         // For the local player the ring base stays at least 0.82 below the camera. For example, a
         // camera at 1.6 over feet at 0 leaves y at 0.15, while a camera at 0.9 lowers it to 0.08.
         if (local)
-            base2.y = Mathf.Min(base2.y, cameraPosition.y - .82f);
-        var viewDirection = cameraPosition - base2;
+            ringBase.y = Mathf.Min(ringBase.y, cameraPosition.y - .82f);
+        var viewDirection = cameraPosition - ringBase;
         // Falls back to the camera's backward axis when the camera sits on the ring base, where
         // normalizing would fail.
         if (viewDirection.sqrMagnitude < .0001f) viewDirection = -camera.transform.forward;
@@ -120,14 +120,14 @@ internal sealed class AuraSmokeBank : MonoBehaviour
             // i % 3 picks base heights of 0.03, 0.0875 or 0.145, and each height bobs by up to
             // 0.065.
             var height = .03f + .115f * (i % 3) / 2f + .065f * Mathf.Sin(time * .97f + seed);
-            var p = base2 + new Vector3(Mathf.Cos(angle) * radius, height, Mathf.Sin(angle) * radius);
+            var p = ringBase + new Vector3(Mathf.Cos(angle) * radius, height, Mathf.Sin(angle) * radius);
             _centers[i] = p;
             _depths[i] = Vector3.Dot(camera.transform.forward, p - cameraPosition);
-            var position = i;
+            var slot = i;
             // Insertion sort, largest depth first; equal depths keep their earlier order. For
             // example, depths 2 then 5 give the order [1, 0].
-            while (position > 0 && _depths[_order[position - 1]] < _depths[i]) { _order[position] = _order[position - 1]; position--; }
-            _order[position] = i;
+            while (slot > 0 && _depths[_order[slot - 1]] < _depths[i]) { _order[slot] = _order[slot - 1]; slot--; }
+            _order[slot] = i;
         }
         // Corners are computed in world space and converted into the batch's local space, because
         // the mesh is drawn through that transform.
