@@ -55,12 +55,11 @@ internal sealed class AuraEnergy : MonoBehaviour
         _material = new(shader) { mainTexture = _ribbonTexture };
         // Aura indices not listed here get zero strands, so the component animates nothing for
         // them.
-        var baseCount = aura switch
+        var count = aura switch
         {
             0 or 5 or 10 or 14 => 3, 1 or 3 or 4 or 9 or 13 => 2, 6 or 7 or 8 or 11 => 1,
             2 or 15 => 5, _ => 0
         };
-        var count = baseCount;
         if (AuraVisualSettings.Quality == AuraQuality.Basse) count = Mathf.Min(count, 2);
         for (var index = 0; index < count; index++)
         {
@@ -112,16 +111,16 @@ internal sealed class AuraEnergy : MonoBehaviour
                 // along the strand while the whole spiral turns at 0.48 rad/s.
                 var u = point / (float)(_points.Length - 1);
                 var angle = phase + u * Mathf.PI * 3.2f + time * .48f;
-                var ribbonWalk = 0.62f + .09f * Mathf.Sin(u * 11f + time + phase);
+                var radius = 0.62f + .09f * Mathf.Sin(u * 11f + time + phase);
                 // A remote player's ribbon climbs from -0.65 to 1.2 in local space; the local one
                 // only from -0.25 to 0.21.
                 var height = _local ? -.25f + u * .46f : -.65f + u * 1.85f;
-                var body = Mathf.PerlinNoise(u * 8f + index * 7, time * .65f) - .5f;
-                ribbonWalk += body * .15f;
+                var wobble = Mathf.PerlinNoise(u * 8f + index * 7, time * .65f) - .5f;
+                radius += wobble * .15f;
                 if (_aura == 5)
                 {
                     angle = phase;
-                    // Aura 5 splits u into four sides of a diamond, and each direction value is
+                    // Aura 5 splits u into four sides of a diamond, and each nextCorner value is
                     // the next corner. At u = 0.6, s = 2.4, so side 2 and local 0.4 lerp (.22, 0)
                     // toward (0, -.32), giving (0.132, -0.128). The Min keeps u = 1 on side 3.
                     var s = u * 4f;
@@ -132,12 +131,12 @@ internal sealed class AuraEnergy : MonoBehaviour
                         0 => new(-.22f, 0f), 1 => new(0f, .32f),
                         2 => new(.22f, 0f), _ => new(0f, -.32f)
                     };
-                    Vector2 direction = side switch
+                    Vector2 nextCorner = side switch
                     {
                         0 => new(0f, .32f), 1 => new(.22f, 0f),
                         2 => new(0f, -.32f), _ => new(-.22f, 0f)
                     };
-                    var square = Vector2.Lerp(anchor, direction, local);
+                    var square = Vector2.Lerp(anchor, nextCorner, local);
                     var spin = phase + time * .2f;
                     // The diamond is offset sideways from a point at radius 0.62 that slowly spins
                     // around the player.
@@ -149,12 +148,12 @@ internal sealed class AuraEnergy : MonoBehaviour
                 if (_aura is 0 or 5 or 12 or 13 or 14)
                 {
                     angle = phase + Mathf.Sin(u * 8f - time * 1.4f + phase) * .3f;
-                    ribbonWalk += body * .3f;
+                    radius += wobble * .3f;
                 }
                 if (_aura == 2)
                 {
                     angle = phase + .12f * Mathf.Sin(time * .8f);
-                    ribbonWalk += Mathf.Sin(point * 2.7f + Mathf.Floor(time * 7f)) * .07f;
+                    radius += Mathf.Sin(point * 2.7f + Mathf.Floor(time * 7f)) * .07f;
                 }
                 if (_aura == 9) height = _local ? -.1f + Mathf.Sin(angle) * .13f : .25f + Mathf.Sin(angle) * .4f;
                 if (_aura is 4 or 10 or 11)
@@ -162,10 +161,10 @@ internal sealed class AuraEnergy : MonoBehaviour
                     angle = u * Mathf.PI * 2f + time * .2f;
                     // For aura 4 the radius cycles from 0.5 to 0.7 every 4 s, with each strand
                     // half a cycle apart; each strand also sits at its own height.
-                    ribbonWalk = _aura == 4 ? .5f + Mathf.Repeat(time * .25f + index * .5f, 1f) * .2f : .6f;
+                    radius = _aura == 4 ? .5f + Mathf.Repeat(time * .25f + index * .5f, 1f) * .2f : .6f;
                     height = _local ? -.2f + index * .12f : -.5f + index * .45f;
                     if (_aura == 11)
-                        ribbonWalk = .55f / Mathf.Max(.87f, Mathf.Cos(Mathf.Repeat(angle, Mathf.PI / 3f) - Mathf.PI / 6f));
+                        radius = .55f / Mathf.Max(.87f, Mathf.Cos(Mathf.Repeat(angle, Mathf.PI / 3f) - Mathf.PI / 6f));
                 }
                 // For aura 7, the first strand of a remote player becomes a flat ring of radius
                 // 0.3 at height 1.2.
@@ -173,9 +172,9 @@ internal sealed class AuraEnergy : MonoBehaviour
                 {
                     angle = u * Mathf.PI * 2f;
                     height = 1.2f;
-                    ribbonWalk = .3f;
+                    radius = .3f;
                 }
-                _points[point] = new(Mathf.Cos(angle) * ribbonWalk, height, Mathf.Sin(angle) * ribbonWalk);
+                _points[point] = new(Mathf.Cos(angle) * radius, height, Mathf.Sin(angle) * radius);
             }
             // SetPositions copies the points into the renderer, so the one buffer can be reused
             // for the next strand.

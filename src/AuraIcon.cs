@@ -36,11 +36,11 @@ internal static class AuraIcon
         // 34 + 40 ≈ 68.3.
         float halfWidth = Mathf.Max(mesh.bounds.size.x,
             mesh.bounds.size.y) * .6f;
-        var bounds = mesh.bounds.center;
+        var boundsCenter = mesh.bounds.center;
         for (int i = 0; i < vertices.Length; i++)
-            vertices[i] = new Vector3((vertices[i].x - bounds.x) /
+            vertices[i] = new Vector3((vertices[i].x - boundsCenter.x) /
                     halfWidth * scale + centre,
-                (vertices[i].y - bounds.y) / halfWidth *
+                (vertices[i].y - boundsCenter.y) / halfWidth *
                     scale + centre, 0);
 
         // Rasterise each triangle and blend its vertex colours

@@ -46,12 +46,12 @@ internal static class AuraLeaf
                     // Each row holds 9 vertices, so +9 is the same column one row up; side 0, row
                     // 0, column 0 gives the quad 0, 9, 1, 10.
                     var index = offset + row * 9 + column;
-                    var right = index + 9;
-                    var topRight = right + 1;
-                    var top = index + 1;
+                    var up = index + 9;
+                    var topRight = up + 1;
+                    var right = index + 1;
                     // The back face reverses the winding so it faces the other way.
-                    if (side == 0) triangles.AddRange(new[] { index, right, top, top, right, topRight });
-                    else triangles.AddRange(new[] { index, top, right, top, topRight, right });
+                    if (side == 0) triangles.AddRange(new[] { index, up, right, right, up, topRight });
+                    else triangles.AddRange(new[] { index, right, up, right, topRight, up });
                 }
         }
         var mesh = new Mesh { name = "Curved leaf with separate front and back" };

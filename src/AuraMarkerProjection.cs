@@ -29,12 +29,12 @@ internal static class AuraMarkerProjection
             var u = (screen.x - uv.x) / uv.width; var v = (screen.y - uv.y) / uv.height;
             if (u < 0 || u > 1 || v < 0 || v > 1) return false;
             var rect = main.rectTransform.rect;
-            var cornerWorld = main.rectTransform.TransformPoint(new Vector3(rect.x + u * rect.width, rect.y + v * rect.height, 0));
+            var worldPoint = main.rectTransform.TransformPoint(new Vector3(rect.x + u * rect.width, rect.y + v * rect.height, 0));
             var canvas = main.canvas;
             // Overlay canvases need a null camera for WorldToScreenPoint; other render modes use
             // the canvas camera.
             var canvasCamera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
-            pixel = RectTransformUtility.WorldToScreenPoint(canvasCamera, cornerWorld);
+            pixel = RectTransformUtility.WorldToScreenPoint(canvasCamera, worldPoint);
         }
         else pixel = new Vector2(screen.x * Screen.width, screen.y * Screen.height);
         // IMGUI measures y from the top, screen space from the bottom.
@@ -49,9 +49,9 @@ internal static class AuraMarkerProjection
         foreach (var renderer in target.GetComponentsInChildren<Renderer>()) if ((renderer is MeshRenderer || renderer is SkinnedMeshRenderer) && renderer.enabled)
         {
             var local = renderer.localBounds;
-            for (var changed = 0; changed < 8; changed++) {
-                // Bits 0, 1 and 2 pick the sign on x, y and z; changed = 5 gives (+x, -y, +z).
-                var corner = local.center + Vector3.Scale(local.extents, new Vector3((changed & 1) != 0 ? 1 : -1, (changed & 2) != 0 ? 1 : -1, (changed & 4) != 0 ? 1 : -1));
+            for (var cornerIndex = 0; cornerIndex < 8; cornerIndex++) {
+                // Bits 0, 1 and 2 pick the sign on x, y and z; cornerIndex = 5 gives (+x, -y, +z).
+                var corner = local.center + Vector3.Scale(local.extents, new Vector3((cornerIndex & 1) != 0 ? 1 : -1, (cornerIndex & 2) != 0 ? 1 : -1, (cornerIndex & 4) != 0 ? 1 : -1));
                 var point = target.InverseTransformPoint(renderer.transform.TransformPoint(corner));
                 // Starting from the first corner instead of default Bounds keeps the origin from
                 // being swept in; with no matching renderer the result is Vector3.zero.

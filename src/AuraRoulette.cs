@@ -14,7 +14,7 @@ internal sealed class AuraRoulette : IDisposable
     /// <summary>
     /// _icons caches one texture per aura index, created on first draw and released in Dispose.
     /// </summary>
-    private GUIStyle _title, _name, _detail; private Texture2D _glow, _ring; private readonly Texture2D[] _icons = new Texture2D[16];
+    private GUIStyle _title, _name, _detail; private Texture2D _glow, _ring; private readonly Texture2D[] _icons = new Texture2D[AuraRules.Count];
     internal void Draw(int selected, float revealAt)
     {
         // Ages 0 to 4 spin, 4 onward reveal; nothing draws past 10 s, before the start, or for a
@@ -33,7 +33,7 @@ internal sealed class AuraRoulette : IDisposable
             // ends on selected. With selected 5 at age 2, t = .5 and stop = 53 × .9375 ≈ 49.69,
             // pointing at 50 % 16 = 2.
             var settled = age >= 4; var t = Mathf.Clamp01(age / 4); var stop = (48 + selected) * (1 - Mathf.Pow(1 - t, 4));
-            var pointed = Mathf.RoundToInt(stop) % 16; var reveal = Mathf.Clamp01((age - 4) / .8f);
+            var pointed = Mathf.RoundToInt(stop) % AuraRules.Count; var reveal = Mathf.Clamp01((age - 4) / .8f);
             var current = Color.Lerp(TeamAuras.Colors[settled ? selected : pointed], Color.white, .25f);
             Glow(new Vector2(0, 95), 760, current, alpha * .18f);
             Fill(new Rect(-300, 0, 600, 202), new Color(.025f, .035f, .065f, .94f), alpha);
@@ -50,14 +50,14 @@ internal sealed class AuraRoulette : IDisposable
                     // The double modulo wraps negative slots: at stop 0, slot -3 gives id 13. x is
                     // 280, the strip middle, when slot equals stop, and near falls from 1 there to
                     // 0 at 270 px away.
-                    var id = (slot % 16 + 16) % 16; var x = 280 + (slot - stop) * 112; var near = Mathf.Clamp01(1 - Mathf.Abs(x - 280) / 270);
+                    var id = (slot % AuraRules.Count + AuraRules.Count) % AuraRules.Count; var x = 280 + (slot - stop) * 112; var near = Mathf.Clamp01(1 - Mathf.Abs(x - 280) / 270);
                     // Once settled, every slot but the centre one, now the selected aura, fades by
                     // up to 70% as reveal grows.
-                    var size = alpha * (settled && slot != center ? 1 - reveal * .7f : 1);
-                    var local = Color.Lerp(TeamAuras.Colors[id], Color.white, .2f);
-                    Fill(new Rect(x - 51, 2, 102, 100), Color.Lerp(new Color(.05f, .065f, .1f), local, .12f * near), size);
-                    DrawOrb(new Vector2(x, 36), id, age, size * (.3f + .7f * near));
-                    Label(new Rect(x - 50, 72, 100, 23), TeamAuras.Names[id], _name, Color.Lerp(local, Color.white, .5f), size * (.4f + .6f * near));
+                    var slotAlpha = alpha * (settled && slot != center ? 1 - reveal * .7f : 1);
+                    var slotColor = Color.Lerp(TeamAuras.Colors[id], Color.white, .2f);
+                    Fill(new Rect(x - 51, 2, 102, 100), Color.Lerp(new Color(.05f, .065f, .1f), slotColor, .12f * near), slotAlpha);
+                    DrawOrb(new Vector2(x, 36), id, age, slotAlpha * (.3f + .7f * near));
+                    Label(new Rect(x - 50, 72, 100, 23), TeamAuras.Names[id], _name, Color.Lerp(slotColor, Color.white, .5f), slotAlpha * (.4f + .6f * near));
                 }
             } finally { GUI.EndGroup(); }
             // A ring centred on the middle orb (group y 36 + 42 = 78) widens from 70 to 230 and
@@ -112,8 +112,8 @@ internal sealed class AuraRoulette : IDisposable
             Fill(new Rect(16, 142, 288, 1), local, .3f * strokePaint); Label(new Rect(16, 148, 288, 20), "POUVOIRS ACTIFS DE L'ÉQUIPE", _statusSmall, Color.white, 1f);
             // index counts every active aura, but only those on the current page are drawn, 56 px
             // apart from y 174.
-            var by = 174f; var index = 0; for (var i = 0; i < active.Length; i++) if (active[i]) { var current = index++; if (current < visibleGroup * 4 || current >= (visibleGroup + 1) * 4) continue; var color = Color.Lerp(TeamAuras.Colors[i], Color.white, .4f); Label(new Rect(16, by, 288, 18), TeamAuras.Names[i] + (links[i] ? " · lien actif" : ""), _statusSmall, color, 1f); Label(new Rect(16, by + 18, 288, 34), AuraRules.Describe(i, links[i]), _statusText, Color.white, 1f); by += 56; }
-            if (count == 0) Label(new Rect(16, by, 288, 32), "Aucun porteur vivant", _statusText, Color.white, 1f);
+            var rowY = 174f; var index = 0; for (var i = 0; i < active.Length; i++) if (active[i]) { var current = index++; if (current < visibleGroup * 4 || current >= (visibleGroup + 1) * 4) continue; var color = Color.Lerp(TeamAuras.Colors[i], Color.white, .4f); Label(new Rect(16, rowY, 288, 18), TeamAuras.Names[i] + (links[i] ? " · lien actif" : ""), _statusSmall, color, 1f); Label(new Rect(16, rowY + 18, 288, 34), AuraRules.Describe(i, links[i]), _statusText, Color.white, 1f); rowY += 56; }
+            if (count == 0) Label(new Rect(16, rowY, 288, 32), "Aucun porteur vivant", _statusText, Color.white, 1f);
             if (groups > 1) Label(new Rect(16, height - 19, 288, 18), string.Format("Équipe {0}/{1} · changement toutes les 8 s", visibleGroup + 1, groups), _statusSmall, new Color(.70f, .77f, .85f), 1f);
         } finally { GUI.matrix = old; GUI.color = oldColor; }
     }

@@ -52,25 +52,25 @@ internal static class AuraRules
     {
         // Fractions become whole percents (.09 → 9), while seconds and metres are truncated (15f →
         // 15); each label uses whichever form fits.
-        var used = (int)Math.Round(Amount(aura, linked) * 100);
+        var percent = (int)Math.Round(Amount(aura, linked) * 100);
         var amount = (int)Amount(aura, linked);
         return aura switch
         {
-            0 => $"Force de portage +{used} %",
-            1 => $"Coût du sprint −{used} %",
-            2 => $"Vitesse de sprint +{used} %",
+            0 => $"Force de portage +{percent} %",
+            1 => $"Coût du sprint −{percent} %",
+            2 => $"Vitesse de sprint +{percent} %",
             3 => $"1 PV / {amount} s, après 10 s sans dégâts",
-            4 => $"Dégâts reçus −{used} %",
-            5 => $"Portée de prise +{used} %",
-            6 => $"Soins reçus +{used} %",
+            4 => $"Dégâts reçus −{percent} %",
+            5 => $"Portée de prise +{percent} %",
+            6 => $"Soins reçus +{percent} %",
             7 => $"Un coup réduit de 20 %, recharge {amount} s",
-            8 => $"Recharge d'endurance +{used} %",
+            8 => $"Recharge d'endurance +{percent} %",
             9 => $"Alerte des monstres à {amount} m",
             10 => $"Repérage des précieux à {amount} m",
-            11 => $"Impulsion de saut +{used} %",
-            12 => $"Dégâts d'impact en chute −{used} %",
-            13 => $"Déplacement accroupi +{used} %",
-            14 => $"Dégâts −20 % sous {used} % des PV",
+            11 => $"Impulsion de saut +{percent} %",
+            12 => $"Dégâts d'impact en chute −{percent} %",
+            13 => $"Déplacement accroupi +{percent} %",
+            14 => $"Dégâts −20 % sous {percent} % des PV",
             15 => linked
                 ? "Repérage des coffres cosmétiques à 12 m"
                 : "5 % de coffre UltraRare supplémentaire / équipe",

@@ -79,10 +79,10 @@ internal sealed class AuraSculpture : UnityEngine.MonoBehaviour
 
         // Aura 0 at the default 48 segments gives 6 × 49 × 9 = 2646 vertices and 6 × 48 × 8 × 6 =
         // 13824 triangle indices.
-        var vertices = _strands * (_segments + 1) * (Sides + 1);
-        _vertices = new MVector3[vertices]; _colors = new MColor[vertices];
+        var vertexCount = _strands * (_segments + 1) * (Sides + 1);
+        _vertices = new MVector3[vertexCount]; _colors = new MColor[vertexCount];
         _centers = new MVector3[_segments + 1]; _widths = new float[_segments + 1]; _rolls = new float[_segments + 1];
-        var uv = new UnityEngine.Vector2[vertices];
+        var uv = new UnityEngine.Vector2[vertexCount];
         var triangles = new int[_strands * _segments * Sides * 6];
         var t = 0;
         for (var strand = 0; strand < _strands; strand++)
@@ -165,7 +165,7 @@ internal sealed class AuraSculpture : UnityEngine.MonoBehaviour
                 var rolledNormal = normal * UnityEngine.Mathf.Cos(roll) + binormal * UnityEngine.Mathf.Sin(roll);
                 binormal = binormal * UnityEngine.Mathf.Cos(roll) - normal * UnityEngine.Mathf.Sin(roll);
                 normal = rolledNormal;
-                var base0 = recolor ? Palette(u, strand, time) : default;
+                var baseColor = recolor ? Palette(u, strand, time) : default;
                 for (var side = 0; side <= Sides; side++)
                 {
                     var angle = side / (float)Sides * UnityEngine.Mathf.PI * 2;
@@ -178,10 +178,10 @@ internal sealed class AuraSculpture : UnityEngine.MonoBehaviour
                     {
                         // Aura 14 blends toward deep violet near angles 0 and π, more strongly
                         // toward u = 1. Other auras shade from 1.0 at angle 0 to 0.6 at π.
-                        var color = _aura == 14 ? MColor.Lerp(base0,
+                        var color = _aura == 14 ? MColor.Lerp(baseColor,
                                 new MColor(.14f, .052f, .23f),
                                 UnityEngine.Mathf.Pow(UnityEngine.Mathf.Abs(UnityEngine.Mathf.Cos(angle)), 12) * (.45f + .55f * u))
-                            : base0 * (.8f + .2f * UnityEngine.Mathf.Cos(angle));
+                            : baseColor * (.8f + .2f * UnityEngine.Mathf.Cos(angle));
                         // Alpha fades in over the first and last ninth of each strand: u = 0 gives
                         // 0, and 1/9 ≤ u ≤ 8/9 gives 1.
                         var alongFade = UnityEngine.Mathf.SmoothStep(0, 1, UnityEngine.Mathf.Min(u, 1 - u) * 9);

@@ -52,8 +52,8 @@ internal static class AuraSurfacePattern
         var lateral = Math.Max(0, 1 - across * across);
         lateral *= lateral;
         // The ribbon centre line waves 2, 3 or 4 times along its length, depending on aura % 3.
-        double p = 2 + aura % 3;
-        var wave = .11 * Math.Sin(angle * p + aura);
+        double waveCount = 2 + aura % 3;
+        var wave = .11 * Math.Sin(angle * waveCount + aura);
         var centre = across - wave;
         var alpha = Math.Exp(-centre * centre * 48);
         var halo = Math.Exp(-across * across * 5) * .32;

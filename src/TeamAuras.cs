@@ -62,8 +62,8 @@ namespace MonsterLure
         /// Indexed by aura number, sized to the 16 names. _active marks auras held by living
         /// players; _links is filled by AuraRules.UpdateTeamLinks.
         /// </summary>
-        private readonly bool[] _active = new bool[16];
-        private readonly bool[] _links = new bool[16];
+        private readonly bool[] _active = new bool[AuraRules.Count];
+        private readonly bool[] _links = new bool[AuraRules.Count];
         private readonly AuraGameplay _gameplay = new AuraGameplay();
         private float _nextTick;
         /// <summary>
