@@ -245,12 +245,10 @@ internal sealed class CursedWeb(MonsterLure plugin)
         foreach (var tumble in UnityEngine.Object.FindObjectsOfType<PlayerTumble>())
         {
             var player = tumble.playerAvatar;
-            // This first sweep takes every other live, active player within the late arrivals' reach.
+            // This first sweep takes every other live, active player within reach (InReach).
             if (player == null || player == actor || !player.isActiveAndEnabled || Dead(player)) continue;
             var top = player.transform.position + Vector3.up * 0.5f;
-            var feetOffset = player.transform.position - floor;
-            if (Mathf.Abs(feetOffset.y) > 2f || new Vector2(feetOffset.x, feetOffset.z).magnitude > 10f ||
-                Physics.Linecast(top, center, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore)) continue;
+            if (!InReach(player.transform.position, top, floor, center)) continue;
             if (authoritative)
             {
                 // Without both native methods, no player is stunned or captured on the
@@ -293,19 +291,14 @@ internal sealed class CursedWeb(MonsterLure plugin)
                     if (direction.sqrMagnitude > 0.5f && !Physics.SphereCast(top, 0.3f, direction.normalized, out _, direction.magnitude, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore))
                         tumble.TumbleForce(direction.normalized * Mathf.Min(0.5f, direction.magnitude * 0.1f));
                 }
-            // Late arrivals are caught if their feet are within 2 units vertically and 10
-            // horizontally of the floor point, and nothing on the Default layer blocks the line
-            // from their head to the web.
+            // Late arrivals are caught once they come within reach (InReach).
             if (authoritative && StunNative is not null && TumbleNative is not null)
                 foreach (var player in SemiFunc.PlayerGetList())
                 {
                     if (player == null || player == actor || captured.Contains(player) || !player.isActiveAndEnabled || Dead(player)) continue;
-                    var feetOffset = player.transform.position - floor;
-                    if (Mathf.Abs(feetOffset.y) > 2f) continue;
                     var top = player.transform.position + Vector3.up * 0.5f;
+                    if (!InReach(player.transform.position, top, floor, center)) continue;
                     var channel = center - top;
-                    var radial = new Vector2(feetOffset.x, feetOffset.z).magnitude;
-                    if (radial > 10f || Physics.Linecast(top, center, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore)) continue;
                     var tumble = AccessTools.Field(typeof(PlayerAvatar), "tumble")?.GetValue(player) as PlayerTumble;
                     if (tumble == null) continue;
                     if (!IsTumbling(tumble)) _forcedTumbles.Add(tumble);
@@ -370,6 +363,17 @@ internal sealed class CursedWeb(MonsterLure plugin)
         line.endColor = new Color(0.29f, 0.035f, 0.34f);
         line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         return line;
+    }
+
+    /// <summary>
+    /// The web's reach: feet within 2 units vertically and 10 horizontally of the floor point, and
+    /// nothing on the Default layer between the head and the web.
+    /// </summary>
+    private static bool InReach(Vector3 feet, Vector3 head, Vector3 floor, Vector3 center)
+    {
+        var feetOffset = feet - floor;
+        return Mathf.Abs(feetOffset.y) <= 2f && new Vector2(feetOffset.x, feetOffset.z).magnitude <= 10f &&
+            !Physics.Linecast(head, center, LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore);
     }
 
     /// <summary>
