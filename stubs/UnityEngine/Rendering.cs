@@ -70,7 +70,9 @@ namespace UnityEngine
     public class Mesh : Object
     {
         int[] _triangles = Array.Empty<int>();
-        public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
+        Vector3[] _vertices = Array.Empty<Vector3>();
+        // Like Unity's, the getter and setter copy, so edits to a handed-out array never reach the mesh (or an asset it was instantiated from).
+        public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value.Clone(); }
         public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
         public Color[] colors { get; set; } = Array.Empty<Color>();
@@ -79,7 +81,7 @@ namespace UnityEngine
         public Matrix4x4[] bindposes { get; set; } = Array.Empty<Matrix4x4>();
         public Bounds bounds { get; set; }
         public int subMeshCount { get; set; } = 1;
-        public int vertexCount => vertices.Length;
+        public int vertexCount => _vertices.Length;
         public bool isReadable { get; private set; } = true;
         public IndexFormat indexFormat { get; set; }
         public void MarkDynamic() { }
@@ -108,17 +110,17 @@ namespace UnityEngine
         public void SetIndices(int[] idx, MeshTopology topology, int sub) => _triangles = (int[])idx.Clone();
         public void RecalculateBounds()
         {
-            if (vertices.Length == 0) { bounds = default; return; }
-            var b = new Bounds(vertices[0], Vector3.zero);
-            foreach (Vector3 v in vertices) b.Encapsulate(v);
+            if (_vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(_vertices[0], Vector3.zero);
+            foreach (Vector3 v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
         public void RecalculateNormals()
         {
-            var n = new Vector3[vertices.Length];
+            var n = new Vector3[_vertices.Length];
             for (int i = 0; i + 2 < _triangles.Length; i += 3)
             {
-                Vector3 f = Vector3.Cross(vertices[_triangles[i + 1]] - vertices[_triangles[i]], vertices[_triangles[i + 2]] - vertices[_triangles[i]]);
+                Vector3 f = Vector3.Cross(_vertices[_triangles[i + 1]] - _vertices[_triangles[i]], _vertices[_triangles[i + 2]] - _vertices[_triangles[i]]);
                 n[_triangles[i]] += f; n[_triangles[i + 1]] += f; n[_triangles[i + 2]] += f;
             }
             normals = n.Select(v => v.normalized).ToArray();
