@@ -85,12 +85,12 @@ namespace UnityEngine
         public bool isReadable { get; private set; } = true;
         public IndexFormat indexFormat { get; set; }
         public void MarkDynamic() { }
-        public void Clear() { vertices = Array.Empty<Vector3>(); normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); colors = Array.Empty<Color>(); _triangles = Array.Empty<int>(); }
-        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetVertices(List<Vector3> v, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) => vertices = v.Skip(start).Take(length).ToArray();
+        public void Clear() { _vertices = Array.Empty<Vector3>(); normals = Array.Empty<Vector3>(); uv = Array.Empty<Vector2>(); colors = Array.Empty<Color>(); _triangles = Array.Empty<int>(); }
+        public void SetVertices(List<Vector3> v) => _vertices = v.ToArray();
+        public void SetVertices(List<Vector3> v, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) => _vertices = v.Skip(start).Take(length).ToArray();
         public void SetColors(List<Color> c, int start, int length) => colors = c.Skip(start).Take(length).ToArray();
         public void SetColors(List<Color32> c) => colors = c.Select(x => (Color)x).ToArray();
-        public void SetVertices(Vector3[] v, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) => vertices = v.Skip(start).Take(length).ToArray();
+        public void SetVertices(Vector3[] v, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) => _vertices = v.Skip(start).Take(length).ToArray();
         public void SetNormals(Vector3[] n, int start, int length, MeshUpdateFlags flags = MeshUpdateFlags.Default) => normals = n.Skip(start).Take(length).ToArray();
         public void SetColors(Color32[] c, int start, int length) => colors = c.Skip(start).Take(length).Select(x => (Color)x).ToArray();
         public void SetUVs(int channel, Vector2[] u, int start, int length) { if (channel == 0) uv = u.Skip(start).Take(length).ToArray(); }
@@ -98,7 +98,7 @@ namespace UnityEngine
         public void SetTriangles(List<int> t, int sub, bool calculateBounds) => SetTriangles(t, sub);
         public void SetTriangles(int[] t, int sub, bool calculateBounds) => SetTriangles(t, sub);
         public void SetIndices(int[] idx, MeshTopology topology, int sub, bool calculateBounds) => SetIndices(idx, topology, sub);
-        public void SetVertices(Vector3[] v) => vertices = (Vector3[])v.Clone();
+        public void SetVertices(Vector3[] v) => _vertices = (Vector3[])v.Clone();
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetNormals(Vector3[] n) => normals = (Vector3[])n.Clone();
         public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uv = u.ToArray(); }
